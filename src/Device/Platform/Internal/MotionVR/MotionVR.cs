@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 using Solvira.Device.Platform;
 using Solvira.Utility;
-using Solvira.Utility.StateMachine;
+using static Solvira.Utility.StateMachine;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
 namespace Solvira.Device.Platform.Internal.MotionVR {
