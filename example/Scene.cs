@@ -36,7 +36,7 @@ namespace Example
             plates._platformModelSettings = new ForcePlateDevice_Base.PlatformSetting
             {
                 platformSize = new Vector2(0.3f, 0.5f),
-                platformSpace = new Vector2(0.1f, 0f)
+                platformSpace = new Vector2(0.4f, 0f)
             };
             ForcePlateDevice_AMTI amti = scene.Devices.AddComponent<ForcePlateDevice_AMTI>();
             StaticVR_Manager staticVR = scene.Devices.AddComponent<StaticVR_Manager>();

@@ -18,8 +18,8 @@ namespace Solvira.PatientManager {
             protected override JsonObjectContract CreateObjectContract(Type objectType) {
                 JsonObjectContract contract = base.CreateObjectContract(objectType);
 
-                // If the object has Required.Default then change its value to Required.Always
-                if (contract.ItemRequired == Required.Default) {
+                // If the object has no requirement or Required.Default then change its value to Required.Always
+                if (contract.ItemRequired == null || contract.ItemRequired == Required.Default) {
                     contract.ItemRequired = Required.Always;
                 }
 

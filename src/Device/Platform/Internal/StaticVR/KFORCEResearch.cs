@@ -177,10 +177,12 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             _serialPort.DiscardInBuffer();
             _serialPort.DiscardOutBuffer();
             // Stops any running stream, then drains what arrived during the next 100 ms so stream
-            // bytes don't get mixed into the name.
+            // bytes don't get mixed into the name. Under Mono, ReadExisting waits for a byte until
+            // the read timeout and throws when none came, so it only runs when bytes are there.
             ForcePlateDevice_KFORCEPlates.SendMessageToPort(_serialPort, StaticVRByteCode.STOP_DATAFLOW);
             System.Threading.Thread.Sleep(100);
-            _serialPort.ReadExisting();
+            if (_serialPort.BytesToRead > 0)
+                _serialPort.ReadExisting();
         }
 
         public string GetPortName()

@@ -1,0 +1,52 @@
+using System.Threading;
+using Solvira.Device.Platform.Internal.Analysis;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class AnalysisTests
+    {
+        [Fact]
+        public void RepeatedEqualSamplesAreStoredOnce()
+        {
+            AnalysisRecord record = new AnalysisRecord();
+            Record(record, true, new Vector2(0.1f, 0.2f));
+            Record(record, true, new Vector2(0.1f, 0.2f));
+            Record(record, true, new Vector2(0.1005f, 0.2f));
+            Record(record, true, new Vector2(0.102f, 0.2f));
+            Record(record, false, new Vector2(0.102f, 0.2f));
+            Assert.Equal(3, record.Count);
+            Assert.Equal(3, record.GetResult().count);
+        }
+
+        [Fact]
+        public void ComputeGivesTheFiguresOfAKnownCoGPath()
+        {
+            AnalysisRecord record = new AnalysisRecord();
+            Record(record, true, new Vector2(0f, 0f));
+            Thread.Sleep(20);
+            // Plates not ready: counted, but left out of the CoG figures.
+            Record(record, false, new Vector2(1f, 1f));
+            Record(record, true, new Vector2(0.03f, 0.04f));
+            Thread.Sleep(20);
+            Record(record, true, new Vector2(0.03f, 0f));
+            record.Compute();
+
+            AnalysisResult result = record.GetResult();
+            Assert.Equal(4, result.count);
+            Assert.Equal(new Vector2(0f, 0f), result.minCoG);
+            Assert.Equal(new Vector2(0.03f, 0.04f), result.maxCoG);
+            Assert.Equal(0.02f, result.meanCoG.x, 5);
+            Assert.Equal(0.04f / 3, result.meanCoG.y, 5);
+            Assert.Equal(0.09f, result.cogPathLength, 5);
+            Assert.True(result.duration >= 0.04f);
+            Assert.Equal(result.cogPathLength / result.duration, result.cogMeanSpeed, 5);
+        }
+
+        private static void Record(AnalysisRecord record, bool platesReady, Vector2 cog)
+        {
+            record.Record(platesReady, cog, cog, false, null, false, 0, Vector3.zero, Quaternion.identity);
+        }
+    }
+}

@@ -1,0 +1,80 @@
+using Solvira.PatientManager;
+using UnityEngine.Events;
+using Xunit;
+
+namespace Tests
+{
+    public class CommunicationTests
+    {
+        public CommunicationTests()
+        {
+            Rig.Connect();
+            Assert.True(Rig.RunUntil(() => Client.Connected, 10), "the module did not connect");
+        }
+
+        [Fact]
+        public void TheModuleConnectsWithItsProjectModuleID()
+        {
+            Assert.True(Rig.PatientManagerSaid(line => line == "connected moduleID=solvira-balance"));
+        }
+
+        [Fact]
+        public void InitializeSetsEachParameterWithItsTypeAndSkipsAnUnknownOne()
+        {
+            bool initialized = false;
+            UnityAction listener = () => initialized = true;
+            Communication.OnInitialization.AddListener(listener);
+            try
+            {
+                Say("parameter@initialize {\"unknown\":1,\"sessionDuration\":90,\"platformAmplitude\":0.25,\"exerciseSide\":\"left\",\"showCenterOfPressure\":false}");
+                Assert.True(Rig.RunUntil(() => initialized, 10), "OnInitialization was not fired");
+                Assert.Equal<object>(90, GPv3.GetParameterTuple("sessionDuration").Value);
+                Assert.Equal<object>(0.25f, GPv3.GetParameterTuple("platformAmplitude").Value);
+                Assert.Equal<object>("left", GPv3.GetParameterTuple("exerciseSide").Value);
+                Assert.Equal<object>(false, GPv3.GetParameterTuple("showCenterOfPressure").Value);
+            }
+            finally
+            {
+                Communication.OnInitialization.RemoveListener(listener);
+                GPv3.SetParameter("sessionDuration", 120);
+                GPv3.SetParameter("platformAmplitude", 0.5f);
+                GPv3.SetParameter("exerciseSide", "both");
+                GPv3.SetParameter("showCenterOfPressure", true);
+            }
+        }
+
+        [Fact]
+        public void PlayFiresOnPlay()
+        {
+            bool played = false;
+            UnityAction listener = () => played = true;
+            Communication.OnPlay.AddListener(listener);
+            try
+            {
+                Say("action@play {}");
+                Assert.True(Rig.RunUntil(() => played, 10), "OnPlay was not fired");
+            }
+            finally
+            {
+                Communication.OnPlay.RemoveListener(listener);
+            }
+        }
+
+        [Fact]
+        public void UpdateResultsReachesThePatientManager()
+        {
+            Communication.UpdateResults("score", "completed");
+            Assert.True(Rig.RunUntil(() => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]"), 10));
+        }
+
+        private static void Say(string line)
+        {
+            Rig.PatientManager().StandardInput.WriteLine(line);
+        }
+
+        private class Client : Communication
+        {
+            public static bool Connected => socketClient != null && socketClient.Connected;
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using System.Linq;
+using Solvira.Device.Platform;
+using Solvira.Device.Platform.Internal;
+using Solvira.Device.Platform.Internal.MotionVR;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class MotionVRTests
+    {
+        private static int[] Targets(LogicalModifiers modifiers)
+        {
+            DynamicPlatformDevice_MotionVR device = DynamicPlatformDevice_MotionVR.Current;
+            float[,] signs = { { -1, -1, 1, 1 }, { -1, 1, 1, -1 } };
+            return Enumerable.Range(0, 4)
+                .Select(i => Mathf.Clamp(Mathf.RoundToInt(device.GetCylinderSize(modifiers, signs[0, i], signs[1, i]) / 0.2f * 65535), 512, 64511))
+                .ToArray();
+        }
+
+        private static bool Received(int[] targets)
+        {
+            return Rig.Platform.ReceivedTargets().Any(received => received.SequenceEqual(targets));
+        }
+
+        [Fact]
+        public void PlatformConnectsRunsScalesStopsAndClosesBeforeQuitting()
+        {
+            Rig.SerialLink();
+            Example.Scene scene = Rig.StartScene(staticVR: false, motionVR: true, motionVRPlus: false);
+            try
+            {
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Initialization, 10));
+                Assert.Equal(0.02f, Rig.Platform.Speed, 3);
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Running, 10));
+                Assert.Equal(1f, Rig.Platform.Speed, 3);
+
+                MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
+                Assert.True(Rig.WaitFor(() => Received(Targets(new LogicalModifiers(0.5f, 0, 0))), 2));
+                Assert.Equal(0, Rig.Platform.BadFrames);
+
+                MotionVR_Manager.FactorFront = 0.5f;
+                MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
+                Assert.True(Rig.WaitFor(() => Received(Targets(new LogicalModifiers(0.25f, 0, 0))), 2));
+                Assert.Equal(0.25f, MotionVR_Manager.GetSentModifiers().Pitch, 3);
+            }
+            finally
+            {
+                Assert.True(Rig.Quit());
+            }
+            // Closure held the cylinders, then lowered them, before the quit went through.
+            Assert.Contains(Rig.Platform.ReceivedTargets(), targets => targets.All(target => target == 40958));
+            Assert.True(Rig.Platform.ReceivedTargets().Last().All(target => target == 512));
+        }
+
+        [Fact]
+        public void EmergencyStopStopsSendingAndLetsQuitAtOnce()
+        {
+            Rig.SerialLink();
+            Example.Scene scene = Rig.StartScene(staticVR: false, motionVR: true, motionVRPlus: false);
+            try
+            {
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Running, 15));
+                scene.EmergencyButton.onClick.Invoke();
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.EmergencyStop, 2));
+
+                int frames = Rig.Platform.FrameCount;
+                MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
+                Rig.RunFor(0.5);
+                Assert.Equal(frames, Rig.Platform.FrameCount);
+
+                MotionVR_Manager.ForceHeightInEmergency(0.5f);
+                Assert.True(Rig.RunUntil(() => Rig.Platform.Targets.All(target => target == 32768), 2));
+                Assert.Equal(0.02f, Rig.Platform.Speed, 3);
+            }
+            finally
+            {
+                Assert.True(Rig.Quit(2));
+            }
+        }
+
+        [Fact]
+        public void ModifiersFromATiltedAndRaisedTransform()
+        {
+            DynamicPlatformDevice_MotionVR device = new GameObject("Platform").AddComponent<DynamicPlatformDevice_MotionVR>();
+            Transform origin = new GameObject("Origin").transform;
+            Transform tracked = new GameObject("Tracked").transform;
+            tracked.position = new Vector3(0, 0.0375f, 0);
+            tracked.localEulerAngles = new Vector3(5, 0, 2.5f);
+
+            LogicalModifiers modifiers = LogicalModifiers.FromTransfroms(tracked, origin, device);
+
+            // 5 degrees of a 20 degree amplitude is half, 0.0375 m of a 0.15 m stroke is half.
+            Assert.Equal(0.5f, modifiers.Pitch, 3);
+            Assert.Equal(-0.25f, modifiers.Roll, 2);
+            Assert.Equal(0.5f, modifiers.Heave, 3);
+            PlayerLoop.Reset();
+        }
+    }
+}
