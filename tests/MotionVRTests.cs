@@ -43,6 +43,19 @@ namespace Tests
                 MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
                 Assert.True(Rig.WaitFor(() => Received(Targets(new LogicalModifiers(0.25f, 0, 0))), 2));
                 Assert.Equal(0.25f, MotionVR_Manager.GetSentModifiers().Pitch, 3);
+
+                // The tracked object tilted forward by a quarter of the amplitude.
+                scene.Tracked.localEulerAngles = new Vector3(2.5f, 0, 0);
+                Assert.True(Rig.RunUntil(() => Mathf.Abs(MotionVR_Manager.GetSentModifiers().Pitch - 0.125f) < 0.001f, 1));
+
+                // Manual control takes over from what the scene sends.
+                MotionVR_Manager.ManualControlEnabled = true;
+                Input.SetAxisRaw("Horizontal", -1);
+                Input.SetKey(KeyCode.KeypadMinus, true);
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetSentModifiers().Roll == -1 && MotionVR_Manager.GetSentModifiers().Heave == -1, 1));
+                MotionVR.SendModifiers(new LogicalModifiers(0, 1, 0));
+                Assert.Equal(-1, MotionVR_Manager.GetSentModifiers().Roll);
+                MotionVR_Manager.ManualControlEnabled = false;
             }
             finally
             {
