@@ -56,6 +56,12 @@ namespace Tests
                 MotionVR.SendModifiers(new LogicalModifiers(0, 1, 0));
                 Assert.Equal(-1, MotionVR_Manager.GetSentModifiers().Roll);
                 MotionVR_Manager.ManualControlEnabled = false;
+
+                // Quitting waits for the closure.
+                Application.Quit();
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Closing, 1));
+                Rig.RunFor(1);
+                Assert.False(PlayerLoop.HasQuit);
             }
             finally
             {
