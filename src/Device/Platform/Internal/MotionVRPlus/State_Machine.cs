@@ -308,13 +308,13 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
 
         /// <summary>
         /// Starts a normal, non-emergency close once, then quits when it finishes. A link that has
-        /// failed quits right away without closing.
+        /// failed, or was never opened, quits right away without closing.
         /// </summary>
         public override StateMachine.State Process()
         {
             if (_result == null)
             {
-                if (MotionVRPlus_Manager.CurrentSurgeDevice.GetSCN6().FailureHappened)
+                if (MotionVRPlus_Manager.CurrentSurgeDevice.GetSCN6() == null || MotionVRPlus_Manager.CurrentSurgeDevice.GetSCN6().FailureHappened)
                 {
                     return new StateMachine.Quit(StateControl.SUCCESS);
                 }
