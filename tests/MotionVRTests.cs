@@ -57,6 +57,11 @@ namespace Tests
                 Assert.Equal(-1, MotionVR_Manager.GetSentModifiers().Roll);
                 MotionVR_Manager.ManualControlEnabled = false;
 
+                MotionVR_Manager.SetFactorPreset(0.2f);
+                Assert.True(MotionVR_Manager.IsPresetCoroutineRunning());
+                Assert.True(Rig.RunUntil(() => !MotionVR_Manager.IsPresetCoroutineRunning(), 2));
+                Assert.Equal(0.2f, MotionVR_Manager.FactorRear, 3);
+
                 // Quitting waits for the closure.
                 Application.Quit();
                 Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Closing, 1));
