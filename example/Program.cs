@@ -8,6 +8,7 @@ using System.Threading;
 using UnityEngine;
 using Solvira.Device.Platform;
 using Solvira.Device.Platform.Internal;
+using Solvira.Device.Platform.Internal.Analysis;
 using Solvira.Device.Platform.Internal.StaticVR;
 
 namespace Example
@@ -67,7 +68,7 @@ namespace Example
         }
 
         /// <summary>
-        /// One line of host input: key, axis, pose, click, call or quit.
+        /// One line of host input: key, axis, pose, click, call, analysis or quit.
         /// </summary>
         public static void Execute(Scene scene, string line)
         {
@@ -98,6 +99,13 @@ namespace Example
                 case "call":
                     object result = Call(words[1], words.Skip(2).ToArray());
                     Console.WriteLine("[call] " + words[1] + " -> " + (result ?? "done"));
+                    break;
+                case "analysis":
+                    scene.Recorder.record.Compute();
+                    AnalysisResult figures = scene.Recorder.record.GetResult();
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
+                        "[analysis] {0} samples over {1:F1} s | CoG min {2} max {3} mean {4} | path {5:F3} m, {6:F3} m/s",
+                        figures.count, figures.duration, figures.minCoG, figures.maxCoG, figures.meanCoG, figures.cogPathLength, figures.cogMeanSpeed));
                     break;
                 case "quit":
                     Application.Quit();

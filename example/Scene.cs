@@ -23,6 +23,7 @@ namespace Example
         public Button EmergencyButton;
         public StartButtonBlocker StartBlocker;
         public Text TranslatedText;
+        public AnalysisRecorder Recorder;
 
         public static Scene Build()
         {
@@ -97,6 +98,10 @@ namespace Example
             TranslateText translate = title.AddComponent<TranslateText>();
             translate.EnglishText = "Balance training";
             translate.FrenchText = "Entraînement à l'équilibre";
+
+            scene.Recorder = scene.Devices.AddComponent<AnalysisRecorder>();
+            scene.Recorder.analysisBlock = ui.AnalysisBlock;
+            scene.Recorder.trackedCamera = scene.Tracked;
 
             scene.Devices.SetActive(true);
             canvas.SetActive(true);

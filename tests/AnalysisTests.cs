@@ -1,4 +1,6 @@
 using System.Threading;
+using Example;
+using Solvira.Device.Platform.Internal;
 using Solvira.Device.Platform.Internal.Analysis;
 using UnityEngine;
 using Xunit;
@@ -42,6 +44,35 @@ namespace Tests
             Assert.Equal(0.09f, result.cogPathLength, 5);
             Assert.True(result.duration >= 0.04f);
             Assert.Equal(result.cogPathLength / result.duration, result.cogMeanSpeed, 5);
+        }
+
+        [Fact]
+        public void TheStartRecordsWhileTheAnalysisBlockShows()
+        {
+            Rig.SerialLink();
+            Rig.LeftPlate.SetLoads(10, 10, 10, 10);
+            Rig.RightPlate.SetLoads(20, 20, 20, 20);
+            Scene scene = Rig.StartScene(staticVR: true, motionVR: false, motionVRPlus: false);
+            try
+            {
+                // Nothing is recorded before the plates are ready and the block shows.
+                Assert.True(Rig.RunUntil(() => scene.Recorder.record.Count > 0, 20));
+                Assert.True(StaticVR_Manager.IsReady() && scene.UI.AnalysisBlock.activeSelf);
+                Rig.LeftPlate.SetLoads(0, 0, 20, 20);
+                Assert.True(Rig.RunUntil(() => StaticVR_Manager.CurrentForcePlateDevice.GetCoP().y > 0.1f, 2));
+
+                Program.Execute(scene, "analysis");
+                AnalysisResult result = scene.Recorder.record.GetResult();
+                // Samples equal to the last one are not stored: one before leaning, one after.
+                Assert.True(result.count >= 2);
+                Assert.True(result.maxCoG.x > 0.01f && result.maxCoG.y > 0.01f);
+                Assert.True(result.meanCoG.x > 0.01f);
+                Assert.True(result.cogPathLength > 0.01f);
+            }
+            finally
+            {
+                Assert.True(Rig.Quit());
+            }
         }
 
         private static void Record(AnalysisRecord record, bool platesReady, Vector2 cog)

@@ -35,7 +35,7 @@ namespace Tests
                 Assert.Equal(80, plates.GetWeight(WeightFlag.Right), 1);
                 Assert.Equal(120, plates.GetWeight(), 1);
                 Assert.Equal(60, plates.GetWeight(WeightFlag.Front), 1);
-                Assert.True(plates.GetCoP().x > 0.1f);
+                Assert.True(Rig.RunUntil(() => plates.GetCoP().x > 0.1f, 2));
                 Assert.Equal(0, plates.GetCoP().y, 2);
                 Assert.True(plates.GetRawCoP().x > 0.1f);
 

@@ -12,12 +12,13 @@ namespace Tests
         public void ActuatorConnectsMovesStopsAndGoesHomeBeforeQuitting()
         {
             Rig.SerialLink();
+            int earlier = Rig.Actuator.ReceivedCommands().Count;
             Rig.StartScene(staticVR: false, motionVR: false, motionVRPlus: true);
             try
             {
                 Assert.True(Rig.RunUntil(MotionVRPlus.IsReady, 10));
                 // The initial speed and position, then the wanted data.
-                Assert.Equal(new[] { "HELLO", "SPEED 750", "MOVE 0" }, Rig.Actuator.ReceivedCommands().Take(3));
+                Assert.Equal(new[] { "HELLO", "SPEED 750", "MOVE 0" }, Rig.Actuator.ReceivedCommands().Skip(earlier).Take(3));
 
                 MotionVRPlus.SendSurge(0.5f);
                 Assert.True(Rig.RunUntil(() => Rig.Actuator.Target == -3500, 2));
