@@ -15,7 +15,9 @@ namespace Tests
     /// Runs the program as the start does: a working folder of its own (settings, tare folder,
     /// the \\.\COM links), the scene built by the start's code, frames at 60 per second. The
     /// virtual serial link with the device stand-ins, and the patient-manager stand-in, are brought
-    /// up on first use and ended with the test run.
+    /// up on first use; run.sh ends the link, and the patient manager ends with the test host's
+    /// input. The tests run in the test host's own domain (xunit.runner.json): under Mono, the
+    /// unload of a domain of their own now and then never ended.
     /// </summary>
     public static class Rig
     {
@@ -39,8 +41,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(WorkDir, "C:/Solvira/Settings"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(WorkDir, "data"));
             Directory.SetCurrentDirectory(WorkDir);
-            // xunit runs the tests in an application domain of their own, unloaded before the process ends.
-            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Down();
+            Application.dataPath = Path.Combine(Path.GetDirectoryName(typeof(Rig).Assembly.Location), "Assets");
         }
 
         /// <summary>
@@ -189,19 +190,9 @@ namespace Tests
             Assert.Equal(0, link.ExitCode);
         }
 
-        private static void Down()
-        {
-            foreach (SerialDevice device in new SerialDevice[] { LeftPlate, RightPlate, Platform, Actuator })
-                device?.Dispose();
-            if (_linkUp)
-                Bash("down '" + WorkDir + "'");
-            if (_patientManager != null && !_patientManager.HasExited)
-                _patientManager.Kill();
-        }
-
         private static string FindRoot()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            string folder = Path.GetDirectoryName(typeof(Rig).Assembly.Location);
             while (!File.Exists(Path.Combine(folder, "stubs/serial/link.sh")))
                 folder = Path.GetDirectoryName(folder.TrimEnd('/'));
             return folder;

@@ -1,5 +1,5 @@
 // Stands in for the patient-manager application: a socket.io server that shows what modules emit
-// and emits what the user types on stdin ("<event> <json>" per line).
+// and emits what the user types on stdin ("<event> <json>" per line); it ends with its input.
 const { Server } = require("socket.io");
 const readline = require("readline");
 
@@ -49,7 +49,7 @@ readline.createInterface({ input: process.stdin }).on("line", (line) =>
 
     io.emit(event, data);
     console.log(`sent ${event}`);
-});
+}).on("close", () => process.exit(0));
 
 // No host given: Node listens on "::" with dual stack, so both 127.0.0.1 and ::1 reach it.
 io.listen(port);
