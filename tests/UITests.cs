@@ -25,10 +25,9 @@ namespace Tests
                 Assert.False(scene.UI.SubPanel_StaticVRBlock.activeSelf);
 
                 // The plates found: their block shows; the platform initializing: the start waits.
-                Assert.True(Rig.RunUntil(() => StaticVR_Manager.IsReady() && MotionVR_Manager.GetState() == State.Initialization, 10));
-                PlayerLoop.Frame(Rig.FRAME);
-                Assert.True(scene.UI.SubPanel_StaticVRBlock.activeSelf);
-                Assert.True(scene.UI.AnalysisBlock.activeSelf);
+                Assert.True(Rig.RunUntil(() => scene.UI.SubPanel_StaticVRBlock.activeSelf && scene.UI.AnalysisBlock.activeSelf
+                    && MotionVR_Manager.GetState() == State.Initialization, 10));
+                Assert.True(StaticVR_Manager.IsReady());
                 Assert.False(scene.StartBlocker.startButton.activeSelf);
                 Assert.True(scene.StartBlocker.transform.GetChild(0).gameObject.activeSelf);
                 Assert.True(Rig.RunUntil(() => scene.StartBlocker.startButton.activeSelf, 10));
