@@ -60,6 +60,8 @@ namespace Tests
                 Assert.True(StaticVR_Manager.IsReady() && scene.UI.AnalysisBlock.activeSelf);
                 Rig.LeftPlate.SetLoads(0, 0, 20, 20);
                 Assert.True(Rig.RunUntil(() => StaticVR_Manager.CurrentForcePlateDevice.GetCoP().x > 0.1f && StaticVR_Manager.CurrentForcePlateDevice.GetCoP().y > 0.1f, 2));
+                // The block follows readiness a frame later.
+                Rig.RunFor(0.1);
 
                 Program.Execute(scene, "analysis");
                 AnalysisResult result = scene.Recorder.record.GetResult();
