@@ -1,3 +1,4 @@
+using System;
 using Solvira.PatientManager;
 using UnityEngine.Events;
 using Xunit;
@@ -26,8 +27,8 @@ namespace Tests
             Communication.OnInitialization.AddListener(listener);
             try
             {
-                Say("parameter@initialize {\"unknown\":1,\"sessionDuration\":90,\"platformAmplitude\":0.25,\"exerciseSide\":\"left\",\"showCenterOfPressure\":false}");
-                Assert.True(Rig.RunUntil(() => initialized, 10), "OnInitialization was not fired");
+                Assert.True(SayUntil("parameter@initialize {\"unknown\":1,\"sessionDuration\":90,\"platformAmplitude\":0.25,\"exerciseSide\":\"left\",\"showCenterOfPressure\":false}",
+                    () => initialized), "OnInitialization was not fired");
                 Assert.Equal<object>(90, GPv3.GetParameterTuple("sessionDuration").Value);
                 Assert.Equal<object>(0.25f, GPv3.GetParameterTuple("platformAmplitude").Value);
                 Assert.Equal<object>("left", GPv3.GetParameterTuple("exerciseSide").Value);
@@ -51,8 +52,7 @@ namespace Tests
             Communication.OnPlay.AddListener(listener);
             try
             {
-                Say("action@play {}");
-                Assert.True(Rig.RunUntil(() => played, 10), "OnPlay was not fired");
+                Assert.True(SayUntil("action@play {}", () => played), "OnPlay was not fired");
             }
             finally
             {
@@ -67,9 +67,19 @@ namespace Tests
             Assert.True(Rig.RunUntil(() => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]"), 10));
         }
 
-        private static void Say(string line)
+        /// <summary>
+        /// Sends until the handler ran: under Mono the socket.io client now and then drops its
+        /// connection just after connecting and reconnects, and what was sent meanwhile is lost.
+        /// </summary>
+        private static bool SayUntil(string line, Func<bool> fired)
         {
-            Rig.PatientManager().StandardInput.WriteLine(line);
+            for (int attempt = 0; attempt < 3; attempt++)
+            {
+                Rig.PatientManager().StandardInput.WriteLine(line);
+                if (Rig.RunUntil(fired, 4))
+                    return true;
+            }
+            return false;
         }
 
         private class Client : Communication
