@@ -25,6 +25,8 @@ namespace Tests
             try
             {
                 Assert.True(Rig.RunUntil(() => StaticVR_Manager.IsReady() && StaticVR_Manager.GetFlexibleModeCoP() != Vector2.zero, 20));
+                // The readings settle over a few frames.
+                Rig.RunFor(0.3);
                 plates = ForcePlateDevice_KFORCEPlates.Current;
                 Assert.Equal("/dev/ttyUSB-KFORCE-L", plates.GetLeftPlatform().GetSerialPort().PortName);
                 Assert.Equal("/dev/ttyUSB-KFORCE-R", plates.GetRightPlatform().GetSerialPort().PortName);
