@@ -75,6 +75,8 @@ namespace Tests
                 Assert.True(Rig.RunUntil(StaticVR_Manager.IsReady, 20));
                 Rig.RightPlate.Dispose();
                 Assert.True(Rig.RunUntil(() => StaticVR_Manager.GetState() == State.ConnectionLost, 10));
+                // Away longer than a probe waits (5 s, plus a 2 s read time-out), so the probes give up.
+                Rig.RunFor(8);
                 Rig.RightPlate.Start();
                 Assert.True(Rig.RunUntil(StaticVR_Manager.IsReady, 20));
             }

@@ -210,9 +210,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             if (_thread != null)
             {
-                // When Close is called from the probe's own thread after a failure, this aborts
-                // the calling thread.
-                _thread.Abort();
+                // A probe closing from its own thread after a failure is not aborted, so the port
+                // is still closed and the probe removed below.
+                if (_thread != System.Threading.Thread.CurrentThread)
+                    _thread.Abort();
                 _thread = null;
             }
 
