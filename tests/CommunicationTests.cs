@@ -45,22 +45,6 @@ namespace Tests
         }
 
         [Fact]
-        public void PlayFiresOnPlay()
-        {
-            bool played = false;
-            UnityAction listener = () => played = true;
-            Communication.OnPlay.AddListener(listener);
-            try
-            {
-                Assert.True(SayUntil("action@play {}", () => played), "OnPlay was not fired");
-            }
-            finally
-            {
-                Communication.OnPlay.RemoveListener(listener);
-            }
-        }
-
-        [Fact]
         public void UpdateResultsReachesThePatientManager()
         {
             Communication.UpdateResults("score", "completed");

@@ -9,15 +9,6 @@ namespace Tests
 {
     public class MotionVRTests
     {
-        private static int[] Targets(LogicalModifiers modifiers)
-        {
-            DynamicPlatformDevice_MotionVR device = DynamicPlatformDevice_MotionVR.Current;
-            float[,] signs = { { -1, -1, 1, 1 }, { -1, 1, 1, -1 } };
-            return Enumerable.Range(0, 4)
-                .Select(i => Mathf.Clamp(Mathf.RoundToInt(device.GetCylinderSize(modifiers, signs[0, i], signs[1, i]) / 0.2f * 65535), 512, 64511))
-                .ToArray();
-        }
-
         private static bool Received(int[] targets)
         {
             return Rig.Platform.ReceivedTargets().Any(received => received.SequenceEqual(targets));
@@ -35,13 +26,17 @@ namespace Tests
                 Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Running, 10));
                 Assert.Equal(1f, Rig.Platform.Speed, 3);
 
+                // Half pitch: cylinders 0 and 1 shorten and 2 and 3 lengthen by
+                // 0.075 m x tan(5 deg) / tan(10 deg) = 0.0372 m from the 0.125 m neutral, scaled by
+                // 65535 / 0.2 m.
                 MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
-                Assert.True(Rig.WaitFor(() => Received(Targets(new LogicalModifiers(0.5f, 0, 0))), 2));
+                Assert.True(Rig.WaitFor(() => Received(new[] { 28766, 28766, 53153, 53153 }), 2));
                 Assert.Equal(0, Rig.Platform.BadFrames);
 
                 MotionVR_Manager.FactorFront = 0.5f;
                 MotionVR.SendModifiers(new LogicalModifiers(0.5f, 0, 0));
-                Assert.True(Rig.WaitFor(() => Received(Targets(new LogicalModifiers(0.25f, 0, 0))), 2));
+                // A quarter pitch: 0.075 m x tan(2.5 deg) / tan(10 deg) = 0.0186 m.
+                Assert.True(Rig.WaitFor(() => Received(new[] { 34874, 34874, 47045, 47045 }), 2));
                 Assert.Equal(0.25f, MotionVR_Manager.GetSentModifiers().Pitch, 3);
 
                 // The tracked object tilted forward by a quarter of the amplitude.
