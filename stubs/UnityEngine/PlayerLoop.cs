@@ -68,7 +68,6 @@ namespace UnityEngine
             try
             {
                 Time.deltaTime = deltaTime;
-                Time.time += deltaTime;
                 // Coroutines started during this frame first resume on the next one.
                 Coroutine[] coroutines = _coroutines.ToArray();
                 bool quitting = Application._quitRequested;
@@ -190,7 +189,7 @@ namespace UnityEngine
 
         private static bool Runs(MonoBehaviour behaviour)
         {
-            return behaviour && behaviour.enabled && behaviour.gameObject.activeInHierarchy;
+            return behaviour && behaviour.gameObject.activeInHierarchy;
         }
 
         private static MonoBehaviour[] LiveBehaviours()
@@ -266,8 +265,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-
-        public static float time { get; internal set; }
     }
 
     /// <summary>
@@ -307,19 +304,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        Backspace = 8,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         KeypadMinus = 269,
         KeypadPlus = 270,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
         JoystickButton4 = 334,
         JoystickButton5 = 335,
     }

@@ -5,8 +5,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    public delegate void UnityAction<T0>(T0 arg0);
-
     [Serializable]
     public class UnityEvent
     {
@@ -31,21 +29,9 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0>
     {
-        private UnityAction<T0> _calls;
-
-        public void AddListener(UnityAction<T0> call)
-        {
-            _calls += call;
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            _calls -= call;
-        }
-
+        // Nothing adds a listener to one here, so an Invoke has none to call.
         public void Invoke(T0 arg0)
         {
-            _calls?.Invoke(arg0);
         }
     }
 }
