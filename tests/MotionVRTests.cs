@@ -73,6 +73,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ClosureReopensALostPortAndLowersThePlatform()
+        {
+            Rig.SerialLink();
+            Rig.StartScene(staticVR: false, motionVR: true, motionVRPlus: false);
+            try
+            {
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Running, 15));
+                Assert.Equal(1f, Rig.Platform.Speed, 3);
+
+                // The port lost just as the shutdown begins.
+                DynamicPlatformDevice_MotionVR.Current.CloseSerialPort();
+                Application.Quit();
+                Assert.True(Rig.RunUntil(() => MotionVR_Manager.GetState() == State.Closing, 1));
+            }
+            finally
+            {
+                Assert.True(Rig.Quit());
+            }
+            Assert.Equal(0.02f, Rig.Platform.Speed, 3);
+            Assert.True(Rig.Platform.Targets.All(target => target == 512));
+        }
+
+        [Fact]
         public void EmergencyStopStopsSendingAndLetsQuitAtOnce()
         {
             Rig.SerialLink();

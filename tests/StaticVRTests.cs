@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Solvira.Device.Platform;
 using Solvira.Device.Platform.Internal;
@@ -61,6 +62,38 @@ namespace Tests
             }
             Assert.False(Rig.LeftPlate.Streaming);
             Assert.False(Rig.RightPlate.Streaming);
+        }
+
+        [Fact]
+        public void APortThatDoesNotAnswerIsReportedInvalidAndReleased()
+        {
+            Rig.Pair("SILENT");
+            Exception failure = null;
+            KFORCEResearch research = new KFORCEResearch("/dev/ttyUSB-SILENT", (probe, e) => failure = e, probe => { }, probe => { });
+            research.Start();
+            Assert.True(Rig.WaitFor(() => failure != null, 10));
+            Assert.IsType<TimeoutException>(failure);
+            Assert.True(Rig.WaitFor(() => !KFORCEResearch.OpenedOnPort("/dev/ttyUSB-SILENT"), 1));
+        }
+
+        [Fact]
+        public void SamplesMillisecondsApartAreInterpolatedByTheirTimes()
+        {
+            // Asked at a date, the smoothing reads 50 ms later: half way between the two samples.
+            DateTime now = DateTime.Now;
+            KFORCEPlate.SimpleSmoothing smoothing = new KFORCEPlate.SimpleSmoothing();
+            smoothing.AddTickInformation(new TickInformation(now.AddMilliseconds(40), 0, 10, 10, 10, 10));
+            smoothing.AddTickInformation(new TickInformation(now.AddMilliseconds(60), 0, 20, 20, 20, 20));
+            Assert.Equal(60, smoothing.GetSmoothedTickInformation(now).GetTotalWeight(), 2);
+        }
+
+        [Fact]
+        public void PlatesNeverActivatedCloseAndLetTheApplicationQuit()
+        {
+            ForcePlateDevice_KFORCEPlates plates = new GameObject("Plates").AddComponent<ForcePlateDevice_KFORCEPlates>();
+            plates.ForcedClosure();
+            Assert.True(plates.QuitAllowed());
+            PlayerLoop.Reset();
         }
 
         [Fact]

@@ -52,5 +52,23 @@ namespace Tests
                 Assert.True(Rig.Quit());
             }
         }
+
+        [Fact]
+        public void ANeededPlatformThatDoesNotRunHoldsTheStartBack()
+        {
+            Example.Scene scene = Rig.StartScene(staticVR: false, motionVR: false, motionVRPlus: false);
+            try
+            {
+                Rig.RunFor(0.2);
+                Assert.Equal(Usage.Needed, MotionVR_Manager.Instance.usage);
+                Assert.Equal(State.Disabled, MotionVR_Manager.GetState());
+                Assert.False(scene.StartBlocker.startButton.activeSelf);
+                Assert.True(scene.StartBlocker.transform.GetChild(0).gameObject.activeSelf);
+            }
+            finally
+            {
+                Assert.True(Rig.Quit());
+            }
+        }
     }
 }

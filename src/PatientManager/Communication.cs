@@ -44,6 +44,7 @@ namespace Solvira.PatientManager
             catch(System.Exception)
             {
                 Debug.LogError("<b>[Project]</b> Error : no project created !\nPlease create a Project Data and select it under Solvira/Build optins ! Perdu");
+                return;
             }
 
             socketClient.OnConnected += (sender, e) => {

@@ -77,12 +77,11 @@ namespace Solvira.Device.Platform
 		}
 
         /// <summary>
-        /// The hash is per reference while Equals compares values, so two equal instances can give
-        /// different hashes; keep this in mind before using SurgeData as a dictionary key.
+        /// The hash follows the values, as Equals does, so two equal instances give the same hash.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Surge.GetHashCode() ^ Speed.GetHashCode();
         }
 
         public override bool Equals(object obj)

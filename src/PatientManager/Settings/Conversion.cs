@@ -237,13 +237,13 @@ namespace Solvira.PatientManager.Settings
         }
 
         /// <summary>
-        /// For zero or positive lengths the result is decimal feet.
+        /// The result is decimal feet; a negative length gives the negative of its opposite.
         /// </summary>
         private static float DistanceConvertion_FromMetric(float meters)
         {
             float footPart = Mathf.Floor(meters * (float)footConversion);
             var inchPart = ((meters - (footPart / footConversion)) * (float)inchConversion);
-            if (footPart < 0) return inchPart;
+            if (footPart < 0) return -DistanceConvertion_FromMetric(-meters);
 
             return meters * (float)footConversion;
         }
@@ -273,8 +273,8 @@ namespace Solvira.PatientManager.Settings
             var inchPart = ((meters - (footPart / footConversion)) * (float)inchConversion);
 
             // When the inches truncate to zero at the requested precision, they are dropped.
-            // Example: 1.524 m gives "5 ft".
-            if (footPart < 0) return (inchPart + " inch");
+            // Example: 1.524 m gives "5 ft". A negative length is its opposite with a minus sign.
+            if (footPart < 0) return ("-" + DistanceConvertionToString(-meters, decimalCount));
             else if (Truncate(inchPart, decimalCount) == 0) return (footPart + " ft");
 
             return (footPart + " ft " + (inchPart).ToString("F" + decimalCount) + " inch");

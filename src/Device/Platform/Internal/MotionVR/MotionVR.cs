@@ -161,10 +161,9 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
 
             // Send MessageFrame
             try {
-                SendHexToMotionVR(__commandHex.ToArray());
-                // The sent modifiers are only recorded once the write has returned without
-                // throwing.
-                MotionVR_Manager.SetSentLogicalModifiers(modifiers);
+                // The sent modifiers are only recorded once the bytes have been written.
+                if (SendHexToMotionVR(__commandHex.ToArray()))
+                    MotionVR_Manager.SetSentLogicalModifiers(modifiers);
             }
             catch (Exception exception) {
                 throw new CommunicationException("Can't send data string (" + exception.Message + ")");
@@ -520,13 +519,10 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
         }
 
         public override Solvira.Utility.StateMachine.State Process() {
-            // Neutral is resent on every frame. This send is not wrapped in try/catch, so an
-            // exception escapes Process.
+            // Neutral is resent on every frame, after the emergency-stop and shutdown checks, so
+            // an exception from the send can't hold those transitions back.
             if (timer.Elapsed.TotalSeconds > duration)
                 return new MotionVRState_Running();
-
-            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                .SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
 
             if (MotionVR_Manager.IsEmergencyStop())
                 return new MotionVRState_EmergencyStop();
@@ -534,15 +530,24 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             if (MotionVR_Manager.IsShutdownInProgress())
                 return new MotionVRState_Closure();
 
+            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
+                .SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
+
             return base.Process();
         }
 
         /// <summary>
         /// Full speed is restored on any exit, including an exit into emergency stop or closure.
+        /// A failed send is only logged, so the exit still happens.
         /// </summary>
         public override void Exit() {
-            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                .SendInitToMotionVR(1.0f);
+            try {
+                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
+                    .SendInitToMotionVR(1.0f);
+            }
+            catch (Exception exception) {
+                GameConsole.LogException("[MotionVR] Exception catched on platfrom intialization", exception, true);
+            }
 
             GameConsole.Log("[MotionVR] Exit State_Initialization", "", MotionVR_Manager.Verbose);
         }
@@ -619,20 +624,19 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             GameConsole.Log("[MotionVR] Enter State_Closure", "Release version", MotionVR_Manager.Verbose);
 
             try {
-                // A port that is not already open is left untouched. Otherwise it is reopened,
-                // speed is set to 0.02, and all cylinders are sent to 40958.
-                if ((MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .IsSerialPortReady()) {
+                // A port that was lost or closed is reopened first; then speed is set to 0.02 and
+                // all cylinders are sent to 40958.
+                if (!(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
+                    .IsSerialPortReady())
                     (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
                         .OpenSerialPort(8);
 
-                    // Set "emergency" speed
-                    (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                        .SendInitToMotionVR(0.02f);
+                // Set "emergency" speed
+                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
+                    .SendInitToMotionVR(0.02f);
 
-                    (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                        .SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
-                }
+                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
+                    .SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
             }
             catch (Exception exception) {
                 GameConsole.LogException("[MotionVR] Exception catched on platform closure", exception, true);

@@ -174,9 +174,10 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (ports.Find(x => x.Contains("COM" + portIndex)) == null)
                 return null;
 
-            // If there is connection, close it
+            // If there is connection, close it, and wait for the close so that it doesn't drop
+            // the new connection
             if (_scn6 != null)
-                CloseSCN6(true);
+                CloseSCN6(true).Wait();
 
             // Open a new connection
             _scn6 = new SCN6_SocketCommunication();

@@ -60,7 +60,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             {
                 if (timer.Elapsed.TotalSeconds > duration)
                 {
-                    GameConsole.LogWarning("[MotionVR+] Timeout", "Can't open the serial port COM9.", MotionVR_Manager.Verbose);
+                    GameConsole.LogWarning("[MotionVR+] Timeout", "Can't open the serial port COM9.", MotionVRPlus_Manager.Verbose);
                     return new StateMachine.Stop(StateControl.FAILURE);
                 }
             }

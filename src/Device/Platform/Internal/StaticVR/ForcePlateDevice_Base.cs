@@ -43,7 +43,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             {
                 if (leftWeight + rightWeight < 2)
                 {
-                    return 0;
+                    return 0.5f;
                 }
                 // 0 if on platforml, 1 if on platformr
                 float d1 = (leftDelta * size / totalSpace);

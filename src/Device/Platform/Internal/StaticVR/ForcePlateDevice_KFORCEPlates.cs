@@ -300,7 +300,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public override void ForcedClosure()
         {
-            _stateMachine.ForceState();
+            _stateMachine?.ForceState();
             CloseLeftPlatform();
             CloseRightPlatform();
             KFORCEResearch.CloseAll();
@@ -312,7 +312,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public override bool QuitAllowed(bool silentMode = false)
         {
-            if (_stateMachine.IsRunning())
+            if (_stateMachine?.IsRunning() == true)
             {
                 GameConsole.Log("[StaticVR] Blocked closure", "Serial ports must be released", StaticVR_Manager.Verbose);
                 return false;

@@ -67,59 +67,73 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             public override void AddTickInformation(TickInformation tickInformation)
             {
-                _tickInformations.Add(tickInformation);
-                // Drops samples older than 20 seconds from the front; the sample just added can
-                // also be dropped if its realTime is already that old.
-                while (_tickInformations.Count > 0 && _tickInformations[0].GetAge().TotalSeconds > 20)
-                    _tickInformations.RemoveAt(0);
+                lock (_tickInformations)
+                {
+                    _tickInformations.Add(tickInformation);
+                    // Drops samples older than 20 seconds from the front; the sample just added can
+                    // also be dropped if its realTime is already that old.
+                    while (_tickInformations.Count > 0 && _tickInformations[0].GetAge().TotalSeconds > 20)
+                        _tickInformations.RemoveAt(0);
+                }
             }
 
             public override TickInformation GetRawTickInformation()
             {
-                if (_tickInformations.Count == 0) return new TickInformation();
-                // The newest sample is returned as is, so callers that change it change the
-                // buffer.
-                return _tickInformations[^1] ?? new TickInformation();
+                lock (_tickInformations)
+                {
+                    if (_tickInformations.Count == 0) return new TickInformation();
+                    // The newest sample is returned as is, so callers that change it change the
+                    // buffer.
+                    return _tickInformations[^1] ?? new TickInformation();
+                }
             }
 
             public override TickInformation GetSmoothedTickInformation(DateTime date)
             {
-                if (_tickInformations.Count == 0) return new TickInformation();
-
-                // Looks up the value 50 ms after the requested date. With samples at 10.00 s and
-                // 10.10 s and a request at 10.02 s, the target is 10.07 s, giving 70% of the way
-                // to the second sample.
-                var dateWithLatency = date.AddSeconds(0.05f);
-
-                try
+                lock (_tickInformations)
                 {
-                    // If the target is past the newest sample, the newest sample is returned
-                    // without extrapolation.
-                    if (_tickInformations[^1].GetDate() < dateWithLatency)
-                        return _tickInformations[^1];
+                    if (_tickInformations.Count == 0) return new TickInformation();
 
-                    // Walks backward to the last sample before the target and interpolates toward
-                    // the one after it. If every sample is later than the target, the raw newest
-                    // sample is returned.
-                    for (int i = _tickInformations.Count - 2; i >= 0; i--)
-                        if (_tickInformations[i].GetDate() < dateWithLatency)
-                            return TickInformation.DateLerp(_tickInformations[i], _tickInformations[i + 1], dateWithLatency);
-                }
-                catch (Exception exception)
-                {
-                    Debug.LogException(exception);
-                }
+                    // Looks up the value 50 ms after the requested date. With samples at 10.00 s and
+                    // 10.10 s and a request at 10.02 s, the target is 10.07 s, giving 70% of the way
+                    // to the second sample.
+                    var dateWithLatency = date.AddSeconds(0.05f);
 
-                return GetRawTickInformation();
+                    try
+                    {
+                        // If the target is past the newest sample, the newest sample is returned
+                        // without extrapolation.
+                        if (_tickInformations[^1].GetDate() < dateWithLatency)
+                            return _tickInformations[^1];
+
+                        // Walks backward to the last sample before the target and interpolates toward
+                        // the one after it. If every sample is later than the target, the raw newest
+                        // sample is returned.
+                        for (int i = _tickInformations.Count - 2; i >= 0; i--)
+                            if (_tickInformations[i].GetDate() < dateWithLatency)
+                                return TickInformation.DateLerp(_tickInformations[i], _tickInformations[i + 1], dateWithLatency);
+                    }
+                    catch (Exception exception)
+                    {
+                        Debug.LogException(exception);
+                    }
+
+                    return GetRawTickInformation();
+                }
             }
         }
 
         /// <summary>
-        /// Written by the reader thread and read by the getters without a lock.
+        /// Written by the reader thread and read by the getters, each under the buffer's lock.
         /// </summary>
         private readonly SimpleSmoothing smoothingClass = new SimpleSmoothing();
 
         private readonly List<string> _receivedHexStrings = new List<string>();
+
+        /// <summary>
+        /// Held by the thread's cleanup and by Close, so one never closes the port under the other.
+        /// </summary>
+        private readonly object _closeLock = new object();
 
         public enum Side
         {
@@ -206,13 +220,16 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             // Cleanup runs after any exit path; StopDataFlow itself swallows send errors on a
             // dying port.
-            if (_serialPort != null && _serialPort.IsOpen)
+            lock (_closeLock)
             {
-                StopDataFlow();
-                _serialPort.DiscardInBuffer();
-                _serialPort.DiscardOutBuffer();
-                _serialPort.Close();
-                _serialPort = null;
+                if (_serialPort != null && _serialPort.IsOpen)
+                {
+                    StopDataFlow();
+                    _serialPort.DiscardInBuffer();
+                    _serialPort.DiscardOutBuffer();
+                    _serialPort.Close();
+                    _serialPort = null;
+                }
             }
             GameConsole.Log($"[StaticVR - {_side}] Thread closed", "", StaticVR_Manager.Verbose);
             _thread = null;
@@ -374,17 +391,20 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         internal void Close()
         {
-            if (_serialPort != null && _serialPort.IsOpen)
+            lock (_closeLock)
             {
-                if (_dataFlow)
+                if (_serialPort != null && _serialPort.IsOpen)
                 {
-                    StopDataFlow();
+                    if (_dataFlow)
+                    {
+                        StopDataFlow();
+                    }
+                    _serialPort.DiscardInBuffer();
+                    _serialPort.DiscardOutBuffer();
+                    _serialPort.Close();
                 }
-                _serialPort.DiscardInBuffer();
-                _serialPort.DiscardOutBuffer();
-                _serialPort.Close();
+                _serialPort = null;
             }
-            _serialPort = null;
         }
 
         internal bool IsActive()

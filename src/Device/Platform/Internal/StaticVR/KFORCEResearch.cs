@@ -133,6 +133,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             catch (TimeoutException exception)
             {
                 GameConsole.LogException($"[StaticVR-Research] Thread Timeout on port {_portName}", exception, true);
+                _invalidPortCallback.Invoke(this, exception);
             }
             catch (ThreadAbortException exception)
             {
@@ -142,6 +143,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             {
                 Debug.LogException(exception);
                 GameConsole.LogException($"[StaticVR-Research] Unexpected exception on port {_portName}", exception, true);
+                _invalidPortCallback.Invoke(this, exception);
             }
             stopwatch.Stop();
             Close();

@@ -252,8 +252,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         public override void Exit()
         {
             GameConsole.Log("[StaticVR] Exit State_Closure", "", StaticVR_Manager.Verbose);
-            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates).CloseLeftPlatform();
-            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates).CloseRightPlatform();
+            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.CloseLeftPlatform();
+            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.CloseRightPlatform();
             base.Exit();
         }
 

@@ -83,11 +83,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public TickInformation(List<string> hexList, ref int previousTick, ref DateTime previousDate)
         {
-            // A previous tick of -1 resets the reference. At that point ticks is still 0, so
-            // previousTick becomes 0.
+            // A previous tick of -1 resets the reference to this frame's own tick.
             if (previousTick == -1)
             {
-                previousTick = ticks;
+                previousTick = GetValueFromInformation(hexList, 3, 2);
                 previousDate = DateTime.Now;
             }
 
@@ -215,9 +214,9 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             var d1 = tickInformation1.GetDate();
             var d2 = tickInformation2.GetDate();
-            // Ticks are cast to float, which loses sub-second precision on large DateTime values,
-            // so delta is coarse. InverseLerp clamps it to 0..1.
-            float delta = Mathf.InverseLerp((float)d1.Ticks, (float)d2.Ticks, (float)dateWithLatency.Ticks);
+            // Times are taken in milliseconds from the first sample, so the float cast keeps them
+            // precise. InverseLerp clamps it to 0..1.
+            float delta = Mathf.InverseLerp(0f, (float)(d2 - d1).TotalMilliseconds, (float)(dateWithLatency - d1).TotalMilliseconds);
             return Lerp(tickInformation1, tickInformation2, delta);
         }
     }

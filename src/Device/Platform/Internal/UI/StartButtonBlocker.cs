@@ -27,7 +27,7 @@ namespace Solvira.Device.Platform.Internal.UI
         {
             bool canStart = (  PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Ignore
                             || PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Needed && MotionVR_Manager.GetState() == State.Running
-                            || MotionVR_Manager.GetState() != State.Initialization);
+                            || PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Optionnal && MotionVR_Manager.GetState() != State.Initialization);
             transform.GetChild(0).gameObject.SetActive(!canStart);
             if(startButton)
             {
