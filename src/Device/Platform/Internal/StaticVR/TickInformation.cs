@@ -83,14 +83,14 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public TickInformation(List<string> hexList, ref int previousTick, ref DateTime previousDate)
         {
+            ticks = GetValueFromInformation(hexList, 3, 2);
             // A previous tick of -1 resets the reference to this frame's own tick.
             if (previousTick == -1)
             {
-                previousTick = GetValueFromInformation(hexList, 3, 2);
+                previousTick = ticks;
                 previousDate = DateTime.Now;
             }
 
-            ticks = GetValueFromInformation(hexList, 3, 2);
             // The device counter wraps at 0x4949, so the difference is taken modulo that. For
             // example, going from 0x4940 to 0x0005 is 14 ticks, about 0.149 ms.
             realTime = previousDate.AddMilliseconds((0x4949 + ticks - previousTick) % 0x4949 * TickToMillisecond);
