@@ -68,7 +68,9 @@ namespace Tests
                 // Samples equal to the last one are not stored: one before leaning, one after.
                 Assert.True(result.count >= 2);
                 Assert.True(result.maxCoG.x > 0.01f && result.maxCoG.y > 0.01f);
-                Assert.True(result.meanCoG.x > 0.01f);
+                // Until both plates send, the CoP can stand on either plate alone, so the mean's x
+                // is not fixed; no sample is behind the centre, and the lean is in front of it.
+                Assert.True(result.meanCoG.y > 0f);
                 Assert.True(result.cogPathLength > 0.01f);
             }
             finally
