@@ -29,7 +29,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         private Thread _thread;
 
-        private int _previousTick;
+        private int _previousTick = -1;
         private DateTime? _previousDateTime;
 
         /// <summary>
