@@ -80,7 +80,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         /// </summary>
         protected virtual void Thread()
         {
-            if (PersistentSingleton<MotionVRPlus_Manager>.Instance.usage == Usage.NotUsed)
+            if (MotionVRPlus_Manager.Instance.usage == Usage.NotUsed)
                 return;
 
             GameConsole.Log("[MotionVR+] Thread started !", "", MotionVRPlus_Manager.Verbose);

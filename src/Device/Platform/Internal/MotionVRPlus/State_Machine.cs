@@ -56,7 +56,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (MotionVRPlus_Manager.IsShutdownInProgress())
                 return new MotionVRPlusState_Closure();            
 
-            if (PersistentSingleton<MotionVRPlus_Manager>.Instance.usage == Usage.Optionnal)
+            if (MotionVRPlus_Manager.Instance.usage == Usage.Optionnal)
             {
                 if (timer.Elapsed.TotalSeconds > duration)
                 {

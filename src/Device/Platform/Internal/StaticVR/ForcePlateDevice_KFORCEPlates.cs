@@ -43,7 +43,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public override void Update()
         {
-            if (PersistentSingleton<StaticVR_Manager>.Instance.usage == Usage.Ignore || _stateMachine == null)
+            if (StaticVR_Manager.Instance.usage == Usage.Ignore || _stateMachine == null)
             {
                 return;
             }
@@ -270,7 +270,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 _flexibleModeCoPAverage = new Solvira.Math.TimeScaledAverage<Vector2>(500);
             }
             _flexibleModeCoPAverage.AddValue(_rawCoP);
-            _flexibleModeCoP = _flexibleModeCoPAverage.GetLinearSmoothAvg(PersistentSingleton<StaticVR_Manager>.Instance.flexibleModeSmoothnessDuration);
+            _flexibleModeCoP = _flexibleModeCoPAverage.GetLinearSmoothAvg(StaticVR_Manager.Instance.flexibleModeSmoothnessDuration);
 
         }
 

@@ -253,7 +253,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                     - GetBaseline();
             // Below the minimal total weight the centre of pressure is reported as centred, which
             // also avoids dividing by a total near zero.
-            if (Mathf.Abs(info.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
+            if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
                 return Vector2.zero;
             }
@@ -275,7 +275,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             TickInformation info = smoothingClass.GetSmoothedTickInformation(date)
                     - GetBaseline();
-            if (Mathf.Abs(info.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
+            if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
                 return Vector2.zero;
             }
@@ -294,7 +294,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             TickInformation info = smoothingClass.GetSmoothedTickInformation(date)
                     - GetBaseline();
-            if (Mathf.Abs(info.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
+            if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
                 return 0;
             }
@@ -310,7 +310,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             TickInformation info = smoothingClass.GetRawTickInformation()
                     - GetBaseline();
-            if (Mathf.Abs(info.GetTotalWeight()) < PersistentSingleton<StaticVR_Manager>.Instance.minimalWeight)
+            if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
                 return 0;
             }

@@ -50,7 +50,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             {
                 return new StaticVRState_Closure();
             }
-            else if (PersistentSingleton<StaticVR_Manager>.Instance.usage == Usage.Optionnal && timer.Elapsed.TotalSeconds > duration)
+            else if (StaticVR_Manager.Instance.usage == Usage.Optionnal && timer.Elapsed.TotalSeconds > duration)
             {
                 GameConsole.LogWarning("[StaticVR] Timeout", "Can't find the platforms.", StaticVR_Manager.Verbose);
                 return new StateMachine.Stop(1);

@@ -25,9 +25,9 @@ namespace Solvira.Device.Platform.Internal.UI
 
         private void Update()
         {
-            bool canStart = (  PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Ignore
-                            || PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Needed && MotionVR_Manager.GetState() == State.Running
-                            || PersistentSingleton<MotionVR_Manager>.Instance.usage == Usage.Optionnal && MotionVR_Manager.GetState() != State.Initialization);
+            bool canStart = (  MotionVR_Manager.Instance.usage == Usage.Ignore
+                            || MotionVR_Manager.Instance.usage == Usage.Needed && MotionVR_Manager.GetState() == State.Running
+                            || MotionVR_Manager.Instance.usage == Usage.Optionnal && MotionVR_Manager.GetState() != State.Initialization);
             transform.GetChild(0).gameObject.SetActive(!canStart);
             if(startButton)
             {

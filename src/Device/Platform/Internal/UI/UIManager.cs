@@ -85,14 +85,14 @@ namespace Solvira.Device.Platform.Internal.UI
         {
 
             bool noForcePlate = DeviceSettings.GetForcePlateDevice() == Solvira.PatientManager.Settings.ForcePlateDevice.NONE;
-            bool staticVREnabled = PersistentSingleton<StaticVR_Manager>.Instance.usage != Usage.Ignore;
+            bool staticVREnabled = StaticVR_Manager.Instance.usage != Usage.Ignore;
             bool staticDeviceFound = StaticVR_Manager.IsFound();
 
             bool noTreadmill = DeviceSettings.GetDynamicPlatformDevice() == Solvira.PatientManager.Settings.DynamicPlatformDevice.NONE;
-            bool motionVREnabled = PersistentSingleton<MotionVR_Manager>.Instance.usage != Usage.Ignore;
+            bool motionVREnabled = MotionVR_Manager.Instance.usage != Usage.Ignore;
             bool motionDeviceFound = MotionVR_Manager.IsFound();
 
-            bool motionVRPlusEnabled = PersistentSingleton<MotionVRPlus_Manager>.Instance.usage != Usage.Ignore;
+            bool motionVRPlusEnabled = MotionVRPlus_Manager.Instance.usage != Usage.Ignore;
 
             bool staticSubPanel = staticVREnabled;
             bool staticBlock = !noForcePlate && staticVREnabled && staticDeviceFound;
