@@ -1,22 +1,17 @@
 namespace Solvira.Device.Platform
 {
     /// <summary>
-    /// Connection state of a device; a stopped state machine reports Disabled. The other names
-    /// stand for the same values.
+    /// Connection state of a device; a stopped state machine reports Disabled.
     /// </summary>
     public enum State
     {
         Disabled = 0,
         Disconnected = 1,
-        Research = Disconnected,
-        CommunicationSearching = Disconnected,
         Initialization = 2,
-        Initialisation = Initialization,
         Running = 3,
         ConnectionLost = 4,
         EmergencyStop = 5,
-        Closing = 6,
-        Closure = Closing
+        Closing = 6
     }
 
     /// <summary>
@@ -24,7 +19,7 @@ namespace Solvira.Device.Platform
     /// </summary>
     public enum PlatformState
     {
-        MotionVR_Research = State.Research,
+        MotionVR_Research = State.Disconnected,
         MotionVR_Initialization = State.Initialization,
         MotionVR_Ready = State.Running,
         MotionVR_Lost = State.ConnectionLost,
@@ -41,8 +36,6 @@ namespace Solvira.Device.Platform
     public enum Usage
     {
         Ignore,
-        None = Ignore,
-        NotUsed = Ignore,
         Optionnal,
         Needed
     }

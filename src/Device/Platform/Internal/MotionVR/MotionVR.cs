@@ -39,8 +39,8 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
 
         public override void Update() {
             // Nothing runs until Activate has created the state machine, and nothing runs while
-            // the manager's usage is None.
-            if (MotionVR_Manager.Instance.usage == Usage.None || _stateMachine == null)
+            // the manager's usage is Ignore.
+            if (MotionVR_Manager.Instance.usage == Usage.Ignore || _stateMachine == null)
                 return;
 
             _stateMachine.Process();

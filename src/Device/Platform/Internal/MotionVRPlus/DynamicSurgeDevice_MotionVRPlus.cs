@@ -80,7 +80,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
         /// </summary>
         protected virtual void Thread()
         {
-            if (MotionVRPlus_Manager.Instance.usage == Usage.NotUsed)
+            if (MotionVRPlus_Manager.Instance.usage == Usage.Ignore)
                 return;
 
             GameConsole.Log("[MotionVR+] Thread started !", "", MotionVRPlus_Manager.Verbose);

@@ -95,7 +95,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
 
         public override int GetStateID()
         {
-            return (int)State.Research;
+            return (int)State.Disconnected;
         }
     }
 
@@ -186,7 +186,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
 
         public override int GetStateID()
         {
-            return (int)State.Initialisation;
+            return (int)State.Initialization;
         }
     }
 
@@ -334,7 +334,7 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
 
         public override int GetStateID()
         {
-            return (int)State.Closure;
+            return (int)State.Closing;
         }
     }
 

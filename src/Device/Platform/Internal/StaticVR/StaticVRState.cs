@@ -113,7 +113,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public override int GetStateID()
         {
-            return (int)State.CommunicationSearching;
+            return (int)State.Disconnected;
         }
 
         #endregion
@@ -259,7 +259,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         public override int GetStateID()
         {
-            return (int)State.Closure;
+            return (int)State.Closing;
         }
     }
 }
