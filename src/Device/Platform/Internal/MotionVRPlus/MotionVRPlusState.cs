@@ -218,8 +218,8 @@ namespace Solvira.Device.Platform.Internal.MotionVRPlus
             if (_result == null)
             {
                 SurgeData surgeDataToSend = MotionVRPlus_Manager.MovementCanceled ? null : new SurgeData(MotionVRPlus_Manager.GetDataToSend());
-                // Compares references, and a new SurgeData is built on each tick, so settings are
-                // resent whenever the previous send has finished, unless both values are null.
+                // SurgeData compares by value, so settings are resent only when the wanted surge or
+                // speed changed, or when the movement was canceled or resumed.
                 if (surgeDataToSend != _lastSentSurge)
                 {
                     _result = MotionVRPlus_Manager.CurrentSurgeDevice.SendCurrentSettings();
