@@ -32,8 +32,7 @@ namespace Solvira.PatientManager
         {
             try
             {
-                string uri = EntryPoint;
-                socketClient = new SocketIO(uri, new SocketIOOptions
+                socketClient = new SocketIO(EntryPoint, new SocketIOOptions
                 {
                     Query = new List<KeyValuePair<string, string>>()
                     {

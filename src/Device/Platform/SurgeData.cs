@@ -89,7 +89,7 @@ namespace Solvira.Device.Platform
 			var data = obj as SurgeData;
 			// When obj is not a SurgeData, data is null and both comparisons are against null, so
 			// the result is false.
-			return this?.Surge == data?.Surge && this?.Speed == data?.Speed;
+			return Surge == data?.Surge && Speed == data?.Speed;
         }
 
         public static bool operator ==(SurgeData data1, SurgeData data2)

@@ -241,11 +241,10 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         private static float DistanceConvertion_FromMetric(float meters)
         {
-            float footPart = Mathf.Floor(meters * (float)footConversion);
-            var inchPart = ((meters - (footPart / footConversion)) * (float)inchConversion);
+            float footPart = Mathf.Floor(meters * footConversion);
             if (footPart < 0) return -DistanceConvertion_FromMetric(-meters);
 
-            return meters * (float)footConversion;
+            return meters * footConversion;
         }
 
         private static float DistanceConvertion_FromImperial(float foot)
@@ -269,8 +268,8 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         private static string DistanceConvertionToString(float meters, int decimalCount)
         {
-            float footPart = Mathf.Floor(meters * (float)footConversion);
-            var inchPart = ((meters - (footPart / footConversion)) * (float)inchConversion);
+            float footPart = Mathf.Floor(meters * footConversion);
+            var inchPart = ((meters - (footPart / footConversion)) * inchConversion);
 
             // When the inches truncate to zero at the requested precision, they are dropped.
             // Example: 1.524 m gives "5 ft". A negative length is its opposite with a minus sign.

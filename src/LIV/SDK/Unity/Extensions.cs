@@ -37,10 +37,7 @@ namespace LIV.SDK.Unity
         /// </summary>
         public static Vector3 GetPosition(this Matrix4x4 matrix)
         {
-            float m03 = matrix.m03;
-            float m13 = matrix.m13;
-            float m23 = matrix.m23;
-            return new Vector3(m03, m13, m23);
+            return new Vector3(matrix.m03, matrix.m13, matrix.m23);
         }
     }
 }

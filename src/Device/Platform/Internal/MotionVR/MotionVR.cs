@@ -457,11 +457,10 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
                 lastResearchTime = (float)timer.Elapsed.TotalSeconds;
 
                 // Open serial port
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR).OpenSerialPort(8);
+                DynamicPlatformDevice_MotionVR.Current.OpenSerialPort(8);
 
                 // If port have been opened, enter in Initialisation state
-                if ((MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .IsSerialPortReady()) {
+                if (DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady()) {
                     return new MotionVRState_Initialization();
                 }
             }
@@ -505,11 +504,9 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             // The platform is put in slow mode (0.02) and held at neutral for 5 seconds before
             // full speed is enabled.
             try {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendInitToMotionVR(0.02f);
+                DynamicPlatformDevice_MotionVR.Current.SendInitToMotionVR(0.02f);
 
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
+                DynamicPlatformDevice_MotionVR.Current.SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
             }
             catch (Exception exception) {
                 // An exception here is only logged, and the timer still moves the machine on to
@@ -530,8 +527,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             if (MotionVR_Manager.IsShutdownInProgress())
                 return new MotionVRState_Closure();
 
-            (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                .SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
+            DynamicPlatformDevice_MotionVR.Current.SendLogicialModifiersToMotionVR(new LogicalModifiers(0.0f, 0.0f, 0.0f));
 
             return base.Process();
         }
@@ -542,8 +538,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
         /// </summary>
         public override void Exit() {
             try {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendInitToMotionVR(1.0f);
+                DynamicPlatformDevice_MotionVR.Current.SendInitToMotionVR(1.0f);
             }
             catch (Exception exception) {
                 GameConsole.LogException("[MotionVR] Exception catched on platfrom intialization", exception, true);
@@ -579,15 +574,12 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
                 if (MotionVR_Manager.IsShutdownInProgress())
                     return new MotionVRState_Closure();
 
-                if (!(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .IsSerialPortReady()) {
-                    (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                        .OpenSerialPort(8);
+                if (!DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady()) {
+                    DynamicPlatformDevice_MotionVR.Current.OpenSerialPort(8);
                 }
             }
             catch (Exception) {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .CloseSerialPort();
+                DynamicPlatformDevice_MotionVR.Current.CloseSerialPort();
 
                 GameConsole.LogError("[MotionVR] Connection lost", "", true);
             }
@@ -603,8 +595,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
          * Getters & Setters
          */
         public override int GetStateID() {
-            return (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                .IsSerialPortReady()
+            return DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady()
                 ? (int)PlatformState.MotionVR_Ready
                 : (int)PlatformState.MotionVR_Lost;
         }
@@ -626,17 +617,13 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             try {
                 // A port that was lost or closed is reopened first; then speed is set to 0.02 and
                 // all cylinders are sent to 40958.
-                if (!(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .IsSerialPortReady())
-                    (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                        .OpenSerialPort(8);
+                if (!DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady())
+                    DynamicPlatformDevice_MotionVR.Current.OpenSerialPort(8);
 
                 // Set "emergency" speed
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendInitToMotionVR(0.02f);
+                DynamicPlatformDevice_MotionVR.Current.SendInitToMotionVR(0.02f);
 
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
+                DynamicPlatformDevice_MotionVR.Current.SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
             }
             catch (Exception exception) {
                 GameConsole.LogException("[MotionVR] Exception catched on platform closure", exception, true);
@@ -650,19 +637,16 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
             // Closure always ends in Quit(BadExit): either when 7 seconds have passed or when the
             // port is no longer ready.
             if (timer.Elapsed.TotalSeconds > duration ||
-                !(MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .IsSerialPortReady())
+                !DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady())
                 return new Quit(PlatformErrorCode.BadExit);
 
             // For the first third of the 7 seconds, about 2.33 s, the cylinders are held at 40958.
             // After that 0 is sent, which the [512, 64511] clamp turns into 512.
             if (timer.Elapsed.TotalSeconds < (duration * 1.0f / 3.0f)) {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
+                DynamicPlatformDevice_MotionVR.Current.SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
             }
             else {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendLogicalValuesToMotionVR(new int[] { 0, 0, 0, 0 });
+                DynamicPlatformDevice_MotionVR.Current.SendLogicalValuesToMotionVR(new int[] { 0, 0, 0, 0 });
             }
 
             return base.Process();
@@ -671,10 +655,8 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
         public override void Exit() {
             GameConsole.Log("[MotionVR] Exit State_Closure", "", MotionVR_Manager.Verbose);
 
-            if ((MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                .IsSerialPortReady()) {
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .CloseSerialPort();
+            if (DynamicPlatformDevice_MotionVR.Current.IsSerialPortReady()) {
+                DynamicPlatformDevice_MotionVR.Current.CloseSerialPort();
             }
         }
 
@@ -696,8 +678,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
 
             if (overridedHeight != null) {
                 if (!_slowModeEnabled) {
-                    (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                        .SendInitToMotionVR(0.02f);
+                    DynamicPlatformDevice_MotionVR.Current.SendInitToMotionVR(0.02f);
                     _slowModeEnabled = true;
                     GameConsole.Log("[MotionVR] Emergency movement required, set speed to 0.02%", "", MotionVR_Manager.Verbose);
                 }
@@ -707,8 +688,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
                 int __hexIndexValue =
                     Mathf.RoundToInt(Mathf.Clamp01(overridedHeight.Value) * 65535.0f);
 
-                (MotionVR_Manager.CurrentDynamicPlatformDevice as DynamicPlatformDevice_MotionVR)
-                    .SendLogicalValuesToMotionVR(
+                DynamicPlatformDevice_MotionVR.Current.SendLogicalValuesToMotionVR(
                         new int[] { __hexIndexValue, __hexIndexValue, __hexIndexValue, __hexIndexValue });
             }
 

@@ -27,7 +27,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         protected Vector2 _rawCoP;
         protected Vector2 _smoothedCoP;
         protected Vector2 _flexibleModeCoP;
-        private Solvira.Math.TimeScaledAverage<Vector2> _flexibleModeCoPAverage;
+        private TimeScaledAverage<Vector2> _flexibleModeCoPAverage;
 
         #region 1. Initialization ----------------------------------------------
         public override void Initialize()
@@ -267,7 +267,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             if (_flexibleModeCoPAverage == null)
             {
-                _flexibleModeCoPAverage = new Solvira.Math.TimeScaledAverage<Vector2>(500);
+                _flexibleModeCoPAverage = new TimeScaledAverage<Vector2>(500);
             }
             _flexibleModeCoPAverage.AddValue(_rawCoP);
             _flexibleModeCoP = _flexibleModeCoPAverage.GetLinearSmoothAvg(StaticVR_Manager.Instance.flexibleModeSmoothnessDuration);

@@ -258,8 +258,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 return Vector2.zero;
             }
 
-            float x = info.GetWeight(PlatformWeightFlag.Right) / (float)info.GetTotalWeight();
-            float y = info.GetWeight(PlatformWeightFlag.Front) / (float)info.GetTotalWeight();
+            float x = info.GetWeight(PlatformWeightFlag.Right) / info.GetTotalWeight();
+            float y = info.GetWeight(PlatformWeightFlag.Front) / info.GetTotalWeight();
 
             // Maps the load shares from 0..1 to -1..1. With right = 30 and total = 40, x = 0.75 *
             // 2 - 1 = 0.5.
@@ -280,8 +280,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 return Vector2.zero;
             }
 
-            float x = info.GetWeight(PlatformWeightFlag.Right) / (float)info.GetTotalWeight();
-            float y = info.GetWeight(PlatformWeightFlag.Front) / (float)info.GetTotalWeight();
+            float x = info.GetWeight(PlatformWeightFlag.Right) / info.GetTotalWeight();
+            float y = info.GetWeight(PlatformWeightFlag.Front) / info.GetTotalWeight();
 
             return new Vector2(x, y) * 2f - Vector2.one;
         }

@@ -56,7 +56,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 return new StateMachine.Stop(1);
             }
 
-            ForcePlateDevice_KFORCEPlates device = StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates;
+            ForcePlateDevice_KFORCEPlates device = ForcePlateDevice_KFORCEPlates.Current;
 
             if (device?.GetLeftPlatform()?.GetSerialPort()?.IsOpen == true && device?.GetRightPlatform()?.GetSerialPort()?.IsOpen == true)
             {
@@ -222,14 +222,14 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         {
             GameConsole.Log("[StaticVR] Enter State_Closure", "", StaticVR_Manager.Verbose);
             {
-                KFORCEPlate left = (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.GetLeftPlatform();
+                KFORCEPlate left = ForcePlateDevice_KFORCEPlates.Current?.GetLeftPlatform();
                 if (left != null)
                 {
                     left.StopDataFlow();
                 }
             }
             {
-                KFORCEPlate right = (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.GetRightPlatform();
+                KFORCEPlate right = ForcePlateDevice_KFORCEPlates.Current?.GetRightPlatform();
                 if (right != null)
                 {
                     right.StopDataFlow();
@@ -252,8 +252,8 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         public override void Exit()
         {
             GameConsole.Log("[StaticVR] Exit State_Closure", "", StaticVR_Manager.Verbose);
-            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.CloseLeftPlatform();
-            (StaticVR_Manager.CurrentForcePlateDevice as ForcePlateDevice_KFORCEPlates)?.CloseRightPlatform();
+            ForcePlateDevice_KFORCEPlates.Current?.CloseLeftPlatform();
+            ForcePlateDevice_KFORCEPlates.Current?.CloseRightPlatform();
             base.Exit();
         }
 

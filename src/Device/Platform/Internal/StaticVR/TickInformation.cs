@@ -203,11 +203,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         internal static TickInformation Lerp(TickInformation tickInformation1, TickInformation tickInformation2, float delta)
         {
             // Interpolated samples have no time set and no tick value.
-            var info = new TickInformation(Mathf.Lerp(tickInformation1.frontLeft, tickInformation2.frontLeft, delta),
+            return new TickInformation(Mathf.Lerp(tickInformation1.frontLeft, tickInformation2.frontLeft, delta),
                 Mathf.Lerp(tickInformation1.frontRight, tickInformation2.frontRight, delta),
                 Mathf.Lerp(tickInformation1.rearLeft, tickInformation2.rearLeft, delta),
                 Mathf.Lerp(tickInformation1.rearRight, tickInformation2.rearRight, delta));
-            return info;
         }
 
         internal static TickInformation DateLerp(TickInformation tickInformation1, TickInformation tickInformation2, DateTime dateWithLatency)
