@@ -5,8 +5,7 @@ namespace Solvira.PatientManager.Settings
     public class Conversion
     {
         /// <summary>
-        /// Only the distance helpers read these two fields. The speed cases use their own literal
-        /// 3.28084, so changing this field does not affect them.
+        /// Feet and inches in one metre.
         /// </summary>
         public static float footConversion = 3.28084f;
         public static float inchConversion = 39.3701f;
@@ -34,7 +33,7 @@ namespace Solvira.PatientManager.Settings
                 case Units.Length_km:
                     return (value / 1.60934f);
                 case Units.Speed_ms:
-                    return (value * 3.28084f);
+                    return (value * footConversion);
                 case Units.Speed_kmh:
                     return (value / 1.60934f);
                 case Units.Mass_g:
@@ -69,7 +68,7 @@ namespace Solvira.PatientManager.Settings
                 case Units.Length_km:
                     return (value * 1.60934f);
                 case Units.Speed_ms:
-                    return (value / 3.28084f);
+                    return (value / footConversion);
                 case Units.Speed_kmh:
                     return (value * 1.60934f);
                 case Units.Mass_g:
@@ -128,7 +127,7 @@ namespace Solvira.PatientManager.Settings
                     if (isMetric)
                         return (beforeStr + " m/s");
                     else
-                        return ((value * 3.28084f).ToString("F" + decimalCount) + " ft/s");
+                        return ((value * footConversion).ToString("F" + decimalCount) + " ft/s");
                 case Units.Speed_kmh:
                     if (isMetric)
                         return (beforeStr + " km/h");

@@ -158,16 +158,16 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             if (_receivedName.Length > 50)
                 return MatchCode.Invalid;
 
-            if (_receivedName.Contains("KFORCEPlateL"))
+            if (_receivedName.Contains(ForcePlateDevice_KFORCEPlates.KFORCEPlateL))
                 return MatchCode.LeftPlatformFound;
 
-            if (_receivedName.Contains("KFORCEPlateR"))
+            if (_receivedName.Contains(ForcePlateDevice_KFORCEPlates.KFORCEPlateR))
                 return MatchCode.RightPlatformFound;
 
             // The empty starting string counts as a prefix, so searching carries on until the
             // first byte arrives.
-            if ("KFORCEPlateL".Contains(_receivedName)
-                || "KFORCEPlateR".Contains(_receivedName))
+            if (ForcePlateDevice_KFORCEPlates.KFORCEPlateL.Contains(_receivedName)
+                || ForcePlateDevice_KFORCEPlates.KFORCEPlateR.Contains(_receivedName))
             {
                 return MatchCode.Searching;
             }

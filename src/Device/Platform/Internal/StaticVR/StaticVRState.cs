@@ -53,7 +53,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             else if (StaticVR_Manager.Instance.usage == Usage.Optionnal && timer.Elapsed.TotalSeconds > duration)
             {
                 GameConsole.LogWarning("[StaticVR] Timeout", "Can't find the platforms.", StaticVR_Manager.Verbose);
-                return new StateMachine.Stop(1);
+                return new StateMachine.Stop(PlatformErrorCode.Research);
             }
 
             ForcePlateDevice_KFORCEPlates device = ForcePlateDevice_KFORCEPlates.Current;
