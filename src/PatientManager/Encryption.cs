@@ -39,7 +39,7 @@ namespace Solvira.PatientManager {
             if(message.StartsWith("{") && message.EndsWith("}")) return message;
 
             string decrypted_message = "";
-            byte[] hexMessage = System.Convert.FromBase64String(message);
+            byte[] encryptedBytes = System.Convert.FromBase64String(message);
 
             using (Aes aes = Aes.Create())
             {
@@ -50,7 +50,7 @@ namespace Solvira.PatientManager {
                 {
                     using (var crypto_stream = new CryptoStream(memory_stream, aes.CreateDecryptor(), CryptoStreamMode.Write))
                     {
-                        crypto_stream.Write(hexMessage, 0, hexMessage.Length);
+                        crypto_stream.Write(encryptedBytes, 0, encryptedBytes.Length);
                         crypto_stream.Close();
                     }
 

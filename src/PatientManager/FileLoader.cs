@@ -292,8 +292,8 @@ namespace Solvira.PatientManager {
                 if(File.Exists(path + ".old")) File.Delete(path + ".old");
                 if(File.Exists(path + ".tmp")) File.Delete(path + ".tmp");
 
-                string jToken = JsonConvert.SerializeObject(serializable, Formatting.Indented, new CustomGPv3Converter_ExportOnly());
-                File.WriteAllText(path+".tmp", encryption ? Encryption.Encrypt(jToken) : jToken);
+                string json = JsonConvert.SerializeObject(serializable, Formatting.Indented, new CustomGPv3Converter_ExportOnly());
+                File.WriteAllText(path+".tmp", encryption ? Encryption.Encrypt(json) : json);
 
                 if(File.Exists(path)) File.Move(path, path + ".old");
                 if(File.Exists(path+".tmp")) File.Move(path+".tmp", path);
@@ -322,9 +322,9 @@ namespace Solvira.PatientManager {
             }
 
             string dataAsJson = File.ReadAllText(path);
-            Dictionary<TKey, TValue> encryptedDictionary = JsonConvert.DeserializeObject<Dictionary<TKey, TValue>>(encryption ? Encryption.Decrypt(dataAsJson) : dataAsJson);
+            Dictionary<TKey, TValue> dictionary = JsonConvert.DeserializeObject<Dictionary<TKey, TValue>>(encryption ? Encryption.Decrypt(dataAsJson) : dataAsJson);
 
-            return encryptedDictionary;
+            return dictionary;
         }
 
         private static string IgnoreJSONProperties(string json, string[] ignoredNames)

@@ -257,8 +257,8 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         private static float Truncate(float value, int decimalCount)
         {
-            var temp = Mathf.Pow(10, decimalCount);
-            return Mathf.Floor(value * temp) / temp;
+            var scale = Mathf.Pow(10, decimalCount);
+            return Mathf.Floor(value * scale) / scale;
         }
 
         /// <summary>

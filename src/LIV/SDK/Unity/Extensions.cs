@@ -21,15 +21,15 @@ namespace LIV.SDK.Unity
         /// </summary>
         public static Quaternion GetRotation(this Matrix4x4 matrix)
         {
-            Quaternion qW = new Quaternion();
-            qW.w = Mathf.Sqrt(Mathf.Max(0, 1 + matrix.m00 + matrix.m11 + matrix.m22)) / 2;
-            qW.x = Mathf.Sqrt(Mathf.Max(0, 1 + matrix.m00 - matrix.m11 - matrix.m22)) / 2;
-            qW.y = Mathf.Sqrt(Mathf.Max(0, 1 - matrix.m00 + matrix.m11 - matrix.m22)) / 2;
-            qW.z = Mathf.Sqrt(Mathf.Max(0, 1 - matrix.m00 - matrix.m11 + matrix.m22)) / 2;
-            qW.x = _copysign(qW.x, matrix.m21 - matrix.m12);
-            qW.y = _copysign(qW.y, matrix.m02 - matrix.m20);
-            qW.z = _copysign(qW.z, matrix.m10 - matrix.m01);
-            return qW;
+            Quaternion rotation = new Quaternion();
+            rotation.w = Mathf.Sqrt(Mathf.Max(0, 1 + matrix.m00 + matrix.m11 + matrix.m22)) / 2;
+            rotation.x = Mathf.Sqrt(Mathf.Max(0, 1 + matrix.m00 - matrix.m11 - matrix.m22)) / 2;
+            rotation.y = Mathf.Sqrt(Mathf.Max(0, 1 - matrix.m00 + matrix.m11 - matrix.m22)) / 2;
+            rotation.z = Mathf.Sqrt(Mathf.Max(0, 1 - matrix.m00 - matrix.m11 + matrix.m22)) / 2;
+            rotation.x = _copysign(rotation.x, matrix.m21 - matrix.m12);
+            rotation.y = _copysign(rotation.y, matrix.m02 - matrix.m20);
+            rotation.z = _copysign(rotation.z, matrix.m10 - matrix.m01);
+            return rotation;
         }
 
         /// <summary>

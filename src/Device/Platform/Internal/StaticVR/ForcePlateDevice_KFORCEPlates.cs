@@ -69,10 +69,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             {
                 left.Tare();
             }
-            KFORCEPlate rigth = GetRightPlatform();
-            if (rigth != null)
+            KFORCEPlate right = GetRightPlatform();
+            if (right != null)
             {
-                rigth.Tare();
+                right.Tare();
             }
         }
         #endregion

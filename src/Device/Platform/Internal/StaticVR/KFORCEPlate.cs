@@ -126,7 +126,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         /// <summary>
         /// Written by the reader thread and read by the getters, each under the buffer's lock.
         /// </summary>
-        private readonly SimpleSmoothing smoothingClass = new SimpleSmoothing();
+        private readonly SimpleSmoothing _smoothing = new SimpleSmoothing();
 
         private readonly List<string> _receivedHexStrings = new List<string>();
 
@@ -151,7 +151,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             // Seeds the buffer with the baseline, so until real frames arrive, baseline minus
             // baseline reads as zero load.
-            smoothingClass.AddTickInformation(GetBaseline());
+            _smoothing.AddTickInformation(GetBaseline());
 
             // The thread starts at once and owns the port until it exits, and it sets the port to
             // null when it closes it.
@@ -185,7 +185,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                     TickInformation tickInformation = ReadDataFlow();
                     if (tickInformation != null)
                     {
-                        smoothingClass.AddTickInformation(tickInformation);
+                        _smoothing.AddTickInformation(tickInformation);
                     }
 
                     // Sends the start command again every 30 seconds; the data-flow check stops it
@@ -249,7 +249,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
             // The raw sample has the tare baseline subtracted before the centre of pressure is
             // worked out.
-            TickInformation info = smoothingClass.GetRawTickInformation()
+            TickInformation info = _smoothing.GetRawTickInformation()
                     - GetBaseline();
             // Below the minimal total weight the centre of pressure is reported as centred, which
             // also avoids dividing by a total near zero.
@@ -273,7 +273,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 return Vector2.zero;
             }
 
-            TickInformation info = smoothingClass.GetSmoothedTickInformation(date)
+            TickInformation info = _smoothing.GetSmoothedTickInformation(date)
                     - GetBaseline();
             if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
@@ -292,7 +292,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         /// </summary>
         internal float GetWeight(DateTime date, PlatformWeightFlag flag)
         {
-            TickInformation info = smoothingClass.GetSmoothedTickInformation(date)
+            TickInformation info = _smoothing.GetSmoothedTickInformation(date)
                     - GetBaseline();
             if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
@@ -303,12 +303,12 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         internal TickInformation GetRawTickInformation()
         {
-            return smoothingClass.GetRawTickInformation();
+            return _smoothing.GetRawTickInformation();
         }
 
         internal float GetRawWeight(PlatformWeightFlag flag)
         {
-            TickInformation info = smoothingClass.GetRawTickInformation()
+            TickInformation info = _smoothing.GetRawTickInformation()
                     - GetBaseline();
             if (Mathf.Abs(info.GetTotalWeight()) < StaticVR_Manager.Instance.minimalWeight)
             {
@@ -364,7 +364,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             // as one frame, which includes its own leading marker.
             if (_receivedHexStrings.Count > 4 && _receivedHexStrings[^3] == "FF" && _receivedHexStrings[^2] == "FF" && _receivedHexStrings[^1] == "FE")
             {
-                List<string> receivedhexStrings = _receivedHexStrings.GetRange(0, _receivedHexStrings.Count - 3);
+                List<string> frameHexStrings = _receivedHexStrings.GetRange(0, _receivedHexStrings.Count - 3);
                 // Leaves the new marker in the buffer as the start of the next frame.
                 _receivedHexStrings.RemoveRange(0, _receivedHexStrings.Count - 3);
 
@@ -372,11 +372,11 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                 {
                     // A valid frame is 17 bytes: a 3-byte marker, a 2-byte tick, then four 3-byte
                     // load values. Anything else is dropped silently.
-                    if (receivedhexStrings.Count == 17 && receivedhexStrings[0] == "FF" && receivedhexStrings[1] == "FF" && receivedhexStrings[2] == "FE")
+                    if (frameHexStrings.Count == 17 && frameHexStrings[0] == "FF" && frameHexStrings[1] == "FF" && frameHexStrings[2] == "FE")
                     {
                         // On the first frame, the previous date falls back to the current time.
                         DateTime previousDate = _previousDateTime ?? DateTime.Now;
-                        TickInformation tickInformation = new TickInformation(receivedhexStrings, ref _previousTick, ref previousDate);
+                        TickInformation tickInformation = new TickInformation(frameHexStrings, ref _previousTick, ref previousDate);
                         _previousDateTime = previousDate;
                         return tickInformation;
                     }
@@ -433,10 +433,10 @@ namespace Solvira.Device.Platform.Internal.StaticVR
             switch (_side)
             {
                 case Side.Left:
-                    DeviceSettings.SetLeftBaseLine(smoothingClass.GetRawTickInformation());
+                    DeviceSettings.SetLeftBaseLine(_smoothing.GetRawTickInformation());
                     break;
                 case Side.Right:
-                    DeviceSettings.SetRightBaseLine(smoothingClass.GetRawTickInformation());
+                    DeviceSettings.SetRightBaseLine(_smoothing.GetRawTickInformation());
                     break;
             }
         }
