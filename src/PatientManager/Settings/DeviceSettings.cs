@@ -235,7 +235,7 @@ namespace Solvira.PatientManager.Settings
             if (GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.MOTIONSYSTEM)
                 Singleton.devices.dynamicPlatform = DynamicPlatformDevice.MOTIONVR.ToString().ToLowerInvariant();
 
-            if (GetForcePlateDevice() == ForcePlateDevice.NONE || GetForcePlateDevice() == ForcePlateDevice.NONE)
+            if (GetForcePlateDevice() == ForcePlateDevice.NONE)
                 Singleton.devices.forcePlate = ForcePlateDevice.MOTIONVR_PLATES.ToString().ToLowerInvariant();
 
 
@@ -247,10 +247,10 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         public static void MotionVRPlusDetected()
         {
-            if (GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.MOTIONSYSTEM || GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE)
+            if (GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.MOTIONSYSTEM)
                 Singleton.devices.dynamicPlatform = DynamicPlatformDevice.MOTIONVRPLUS.ToString().ToLowerInvariant();
 
-            if (GetForcePlateDevice() == ForcePlateDevice.NONE || GetForcePlateDevice() == ForcePlateDevice.NONE)
+            if (GetForcePlateDevice() == ForcePlateDevice.NONE)
                 Singleton.devices.forcePlate = ForcePlateDevice.MOTIONVR_PLATES.ToString().ToLowerInvariant();
 
             FileLoader.SaveDeviceSettings();
@@ -261,10 +261,10 @@ namespace Solvira.PatientManager.Settings
         /// </summary>
         public static void MotionSystemDetected()
         {
-            if (GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.MOTIONVRPLUS)
+            if (GetDynamicPlatformDevice() == DynamicPlatformDevice.NONE || GetDynamicPlatformDevice() == DynamicPlatformDevice.MOTIONVRPLUS)
                 Singleton.devices.dynamicPlatform = DynamicPlatformDevice.MOTIONSYSTEM.ToString().ToLowerInvariant();
 
-            if (GetForcePlateDevice() == ForcePlateDevice.NONE || GetForcePlateDevice() == ForcePlateDevice.NONE)
+            if (GetForcePlateDevice() == ForcePlateDevice.NONE)
                 Singleton.devices.forcePlate = ForcePlateDevice.MOTIONVR_PLATES.ToString().ToLowerInvariant();
 
             FileLoader.SaveDeviceSettings();

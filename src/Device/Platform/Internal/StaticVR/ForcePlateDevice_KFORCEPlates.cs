@@ -29,7 +29,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         protected Vector2 _flexibleModeCoP;
         private TimeScaledAverage<Vector2> _flexibleModeCoPAverage;
 
-        #region 1. Initialization ----------------------------------------------
+        #region Initialization ----------------------------------------------
         public override void Initialize()
         {
             base.Initialize();
@@ -39,7 +39,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         #endregion
 
-        #region 2. Update 
+        #region Update 
 
         public override void Update()
         {
@@ -52,7 +52,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         #endregion
 
-        #region 9. End 
+        #region Activation & Tare
         public override void Activate()
         {
             GameConsole.Log("[StaticVR] Activate device", "KFORCE Plates", StaticVR_Manager.Verbose);
@@ -77,7 +77,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         }
         #endregion
 
-        #region 3. Getters & Setters ----------------------------------------
+        #region Getters & Setters ----------------------------------------
         public override State GetState()
         {
             return base.GetState();
@@ -197,7 +197,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         #endregion
 
-        #region 4. Internal methods ----------------------------------------
+        #region Internal methods ----------------------------------------
 
         internal void InitializeLeftPlatform(SerialPort serialPort)
         {
@@ -296,7 +296,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         }
 
         #endregion
-        #region 5. Forced closure --------------------------------
+        #region Forced closure --------------------------------
 
         public override void ForcedClosure()
         {
@@ -308,7 +308,7 @@ namespace Solvira.Device.Platform.Internal.StaticVR
 
         #endregion
 
-        #region 10. Closure ------------------------------------------------------------
+        #region Closure ------------------------------------------------------------
 
         public override bool QuitAllowed(bool silentMode = false)
         {
