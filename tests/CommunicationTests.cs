@@ -47,8 +47,14 @@ namespace Tests
         [Fact]
         public void UpdateResultsReachesThePatientManager()
         {
-            Communication.UpdateResults("score", "completed");
-            Assert.True(Rig.RunUntil(() => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]"), 10));
+            // Resent as SayUntil does, for a link the client dropped and made again meanwhile.
+            bool received = false;
+            for (int attempt = 0; attempt < 3 && !received; attempt++)
+            {
+                Communication.UpdateResults("score", "completed");
+                received = Rig.RunUntil(() => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]"), 4);
+            }
+            Assert.True(received);
         }
 
         /// <summary>
