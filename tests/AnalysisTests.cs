@@ -27,11 +27,11 @@ namespace Tests
         {
             AnalysisRecord record = new AnalysisRecord();
             Record(record, true, new Vector2(0f, 0f));
-            Thread.Sleep(20);
+            Thread.Sleep(25);
             // Plates not ready: counted, but left out of the CoG figures.
             Record(record, false, new Vector2(1f, 1f));
             Record(record, true, new Vector2(0.03f, 0.04f));
-            Thread.Sleep(20);
+            Thread.Sleep(25);
             Record(record, true, new Vector2(0.03f, 0f));
             record.Compute();
 
