@@ -27,7 +27,7 @@ namespace Tests
             Communication.OnInitialization.AddListener(listener);
             try
             {
-                Assert.True(SayUntil("parameter@initialize {\"unknown\":1,\"sessionDuration\":90,\"platformAmplitude\":0.25,\"exerciseSide\":\"left\",\"showCenterOfPressure\":false}",
+                Assert.True(SendUntil(() => Rig.PatientManager().StandardInput.WriteLine("parameter@initialize {\"unknown\":1,\"sessionDuration\":90,\"platformAmplitude\":0.25,\"exerciseSide\":\"left\",\"showCenterOfPressure\":false}"),
                     () => initialized), "OnInitialization was not fired");
                 Assert.Equal<object>(90, GPv3.GetParameterTuple("sessionDuration").Value);
                 Assert.Equal<object>(0.25f, GPv3.GetParameterTuple("platformAmplitude").Value);
@@ -47,25 +47,19 @@ namespace Tests
         [Fact]
         public void UpdateResultsReachesThePatientManager()
         {
-            // Resent as SayUntil does, for a link the client dropped and made again meanwhile.
-            bool received = false;
-            for (int attempt = 0; attempt < 3 && !received; attempt++)
-            {
-                Communication.UpdateResults("score", "completed");
-                received = Rig.RunUntil(() => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]"), 4);
-            }
-            Assert.True(received);
+            Assert.True(SendUntil(() => Communication.UpdateResults("score", "completed"),
+                () => Rig.PatientManagerSaid(line => line == "received result@update [{\"score\":0,\"completed\":false}]")));
         }
 
         /// <summary>
-        /// Sends until the handler ran: under Mono the socket.io client now and then drops its
+        /// Sends until it arrived: under Mono the socket.io client now and then drops its
         /// connection just after connecting and reconnects, and what was sent meanwhile is lost.
         /// </summary>
-        private static bool SayUntil(string line, Func<bool> fired)
+        private static bool SendUntil(Action send, Func<bool> fired)
         {
             for (int attempt = 0; attempt < 3; attempt++)
             {
-                Rig.PatientManager().StandardInput.WriteLine(line);
+                send();
                 if (Rig.RunUntil(fired, 4))
                     return true;
             }
