@@ -100,6 +100,7 @@ namespace Tests
 
         [Theory]
         [InlineData(180f, Units.Length_cm, 5.90551f, "5 ft 10.9 inch")]
+        [InlineData(-180f, Units.Length_cm, -5.90551f, "-5 ft 10.9 inch")]
         [InlineData(2f, Units.Speed_ms, 6.56168f, "6.6 ft/s")]
         [InlineData(70f, Units.Mass_kg, 154.3234f, "154.3 lbs")]
         public void ImperialConvertsAndLabels(float metric, Units unit, float imperial, string text)

@@ -70,6 +70,7 @@ namespace Tests
             Assert.Equal(1f, data.Surge);
             Assert.Equal(0f, data.Speed);
             Assert.True(data == new SurgeData(1f, 0f));
+            Assert.Equal(new SurgeData(1f, 0f).GetHashCode(), data.GetHashCode());
             Assert.True(data != new SurgeData(1f, 0.5f));
             Assert.False(data == null);
             Assert.True((SurgeData)null == null);
