@@ -642,7 +642,7 @@ namespace Solvira.Device.Platform.Internal.MotionVR {
 
             // For the first third of the 7 seconds, about 2.33 s, the cylinders are held at 40958.
             // After that 0 is sent, which the [512, 64511] clamp turns into 512.
-            if (timer.Elapsed.TotalSeconds < (duration * 1.0f / 3.0f)) {
+            if (timer.Elapsed.TotalSeconds < (duration / 3.0f)) {
                 DynamicPlatformDevice_MotionVR.Current.SendLogicalValuesToMotionVR(new int[] { 40958, 40958, 40958, 40958 });
             }
             else {

@@ -127,15 +127,13 @@ namespace Solvira.Device.Platform.Internal.StaticVR
         private void LeftPlatformFoundCallback(KFORCEResearch research)
         {
             GameConsole.Log("[StaticVR] Left platform detected", "Found on port " + research.GetPortName(), true);
-            SerialPort sp = research.GetSerialPort();
-            ForcePlateDevice_KFORCEPlates.Current.InitializeLeftPlatform(sp);
+            ForcePlateDevice_KFORCEPlates.Current.InitializeLeftPlatform(research.GetSerialPort());
         }
 
         private void RightPlatformFoundCallback(KFORCEResearch research)
         {
             GameConsole.Log("[StaticVR] Right platform detected", "Found on port " + research.GetPortName(), true);
-            SerialPort sp = research.GetSerialPort();
-            ForcePlateDevice_KFORCEPlates.Current.InitializeRightPlatform(sp);
+            ForcePlateDevice_KFORCEPlates.Current.InitializeRightPlatform(research.GetSerialPort());
         }
         #endregion
     }
@@ -167,14 +165,14 @@ namespace Solvira.Device.Platform.Internal.StaticVR
                     GameConsole.LogError("[StaticVR] Connection Lost", "Error detected on enter state");
                     return new StaticVRState_ConnectionLost();
                 }
-                else if (!((ForcePlateDevice_KFORCEPlates)StaticVR_Manager.CurrentForcePlateDevice).IsDataFlow())
+                else if (!ForcePlateDevice_KFORCEPlates.Current.IsDataFlow())
                 {
                     GameConsole.LogError("[StaticVR] Connection Lost", "Data flow was stopped");
                     return new StaticVRState_ConnectionLost();
                 }
                 else
                 {
-                    ((ForcePlateDevice_KFORCEPlates)StaticVR_Manager.CurrentForcePlateDevice).GetCoPFromKFORCEPlates();
+                    ForcePlateDevice_KFORCEPlates.Current.GetCoPFromKFORCEPlates();
                 }
             }
             catch (Exception e)
