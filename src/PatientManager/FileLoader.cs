@@ -53,14 +53,12 @@ namespace Solvira.PatientManager {
             }
 
             private JObject AddTypeRecursively(JObject jObject, Type type) {
-                foreach (KeyValuePair<string, JToken> jToken in jObject)
+                foreach (KeyValuePair<string, JToken> pair in jObject)
                 {
-                    string name = jToken.Key;
-
                     // Object value
-                    if(jToken.Value is JObject subObject)
+                    if(pair.Value is JObject subObject)
                     {
-                        subObject = AddTypeRecursively(subObject, type.GetField(name).FieldType);
+                        subObject = AddTypeRecursively(subObject, type.GetField(pair.Key).FieldType);
                     }
                 }
 

@@ -229,16 +229,16 @@ namespace Solvira.Device.Platform.Internal
                 _wantedModifier = CurrentDynamicPlatformDevice.ApplyFactors(GetModifiersFromStaticVR());
                 // The value actually sent comes from GetLogicalModifierToSend, which replaces it
                 // with the last sent value during an emergency stop.
-                LogicalModifiers wantedModifier = GetLogicalModifierToSend();
+                LogicalModifiers finalModifier = GetLogicalModifierToSend();
 
-                CurrentDynamicPlatformDevice.Send(wantedModifier);
+                CurrentDynamicPlatformDevice.Send(finalModifier);
             }
             else if (ManualControlEnabled)
             {
                 _wantedModifier = CurrentDynamicPlatformDevice.ApplyFactors(_logicalModifiersFromInputs);
-                LogicalModifiers wantedModifier = GetLogicalModifierToSend();
+                LogicalModifiers finalModifier = GetLogicalModifierToSend();
 
-                CurrentDynamicPlatformDevice.Send(wantedModifier);
+                CurrentDynamicPlatformDevice.Send(finalModifier);
             }
         }
 

@@ -24,9 +24,9 @@ public class TransformToMotionMovements : MonoBehaviour
             // Without an assigned origin, an empty sibling GameObject is created in place of one.
             // Because it is new, it sits at the parent's local origin rather than at this object's
             // start pose.
-            GameObject __originTransform = new GameObject(gameObject.name + "_Origin");
-            __originTransform.transform.SetParent(transform.parent);
-            origin = __originTransform.transform;
+            GameObject __originObject = new GameObject(gameObject.name + "_Origin");
+            __originObject.transform.SetParent(transform.parent);
+            origin = __originObject.transform;
         }
     }
 

@@ -88,7 +88,7 @@ namespace Solvira.Device.Platform.Internal.UI
             bool staticVREnabled = StaticVR_Manager.Instance.usage != Usage.Ignore;
             bool staticDeviceFound = StaticVR_Manager.IsFound();
 
-            bool noTreadmill = DeviceSettings.GetDynamicPlatformDevice() == Solvira.PatientManager.Settings.DynamicPlatformDevice.NONE;
+            bool noDynamicPlatform = DeviceSettings.GetDynamicPlatformDevice() == Solvira.PatientManager.Settings.DynamicPlatformDevice.NONE;
             bool motionVREnabled = MotionVR_Manager.Instance.usage != Usage.Ignore;
             bool motionDeviceFound = MotionVR_Manager.IsFound();
 
@@ -98,7 +98,7 @@ namespace Solvira.Device.Platform.Internal.UI
             bool staticBlock = !noForcePlate && staticVREnabled && staticDeviceFound;
 
             bool motionSubPanel = motionVREnabled;
-            bool motionBlock = !noTreadmill && motionVREnabled && motionDeviceFound;
+            bool motionBlock = !noDynamicPlatform && motionVREnabled && motionDeviceFound;
 
             bool motionPlusPanel = motionVRPlusEnabled;
 
